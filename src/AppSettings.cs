@@ -8,6 +8,9 @@ using System.Xml.Linq;
 
 namespace RallaDor
 {
+    public enum SaveDestMode { SameFolder, SiblingFolder, SubFolder }
+    public enum SaveNameMode { SameName, AppendSuffix, Timestamp }
+
     /// <summary>
     /// アプリケーション設定項目と永続化
     /// </summary>

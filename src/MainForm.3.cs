@@ -616,14 +616,14 @@ namespace RallaDor
             }
         }
 
-        private void LoadImageByIndex(int idx, bool skipDirtyCheck = false)
+        private void LoadImageByIndex(int idx, bool skipDirtyCheck = false, bool allowAutoSave = true)
         {
             // Out-of-range indexes are ignored, including 0 on an empty list.
             if (idx < 0 || idx >= _fileList.Count) return;
 
             // 🔁 自動保存ON＆未保存の吹き出しがあれば、移動前に自動で保存
             // （保存しないまま次へ進むと注釈が画像に入らない事故をここで防ぐ）
-            if (_chkAutoSave.Checked && _isDirty && _canvas.HasImage && _canvas.Bubbles.Count > 0)
+            if (allowAutoSave && _chkAutoSave.Checked && _isDirty && _canvas.HasImage && _canvas.Bubbles.Count > 0)
             {
                 string curPath = _fileList[idx];
                 SaveImage();

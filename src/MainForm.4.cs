@@ -308,7 +308,7 @@ namespace RallaDor
             // With no source file, this check always reports no risk.
             if (string.IsNullOrEmpty(_currentFilePath)) return false;
             // 「元画像と同じフォルダ／同じファイル名」は確実に上書き
-            if (AppSettings.SaveDest == SaveDestMode.SameFolder && AppSettings.SaveName == SaveNameMode.SameAsOriginal)
+            if (AppSettings.SaveDest == SaveDestMode.SameFolder && AppSettings.SaveName == SaveNameMode.SameName)
             {
                 reason = "設定が「元画像と同じフォルダ」＋「元のファイル名と同じ」のため、元画像を上書きします。";
                 return true;
@@ -443,7 +443,7 @@ namespace RallaDor
         {
             // Asking for confirmation only in the exact-overwrite setup; declining unchecks the
             // box and leaves AppSettings.AutoSave as it was.
-            if (_chkAutoSave.Checked && AppSettings.SaveDest == SaveDestMode.SameFolder && AppSettings.SaveName == SaveNameMode.SameAsOriginal)
+            if (_chkAutoSave.Checked && AppSettings.SaveDest == SaveDestMode.SameFolder && AppSettings.SaveName == SaveNameMode.SameName)
             {
                 if (MessageBox.Show(this,
                     "保存先が「同じフォルダ・元のファイル名と同じ」のため、\r\n画像を切り替えるたびに元画像が上書きされます。\r\n\r\nこのまま自動保存を有効にしますか？",
@@ -494,10 +494,12 @@ namespace RallaDor
                 // The generation check drops a thumbnail made before the strip was rebuilt and
                 // disposes it, so a stale image never lands on a reused box. If BeginInvoke fails,
                 // the bitmap is disposed too.
-                try { _thumbForm.BeginInvoke((Action)(() => { if (gen != _thumbGeneration || target.IsDisposed) { th.Dispose(); return; } target.Image = th; })); }
+                try { BeginInvoke((Action)(() => { if (gen != _thumbGeneration || target.IsDisposed) { th.Dispose(); return; } target.Image = th; })); }
                 catch { th.Dispose(); }
             });
         }
+
+        private Bitmap MakeThumb(string cp, int size) { EnsureCachedThumb(cp); return ScaleFromCache(cp, size); }
 
         private ImageCodecInfo GetEncoder(ImageFormat format) => ImageCodecInfo.GetImageDecoders().FirstOrDefault(c => c.FormatID == format.Guid);
 

@@ -5,6 +5,10 @@ using System.Windows.Forms;
 
 namespace RallaDor
 {
+    public enum OverwriteChoice { Skip, Overwrite, Rename }
+    public enum MaterialMissingChoice { None, Clean, ResetAll }
+    public enum DestructiveChoice { Cancel, Run, BackupAndRun }
+
     // 素材の取り込み確認（1.14: §3.3.2）
     public class MaterialOverwriteConfirmForm : Form
     {

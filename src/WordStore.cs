@@ -97,7 +97,7 @@ namespace RallaDor
         }
 
         private const int Version = 1;
-        public const string UncategorizedLabel = "_未設定";
+        public const string UncategorizedName = "_未設定";
 
         private const string SampleWordsXml = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <words version=""1"">
@@ -392,7 +392,7 @@ namespace RallaDor
         {
             if (string.IsNullOrWhiteSpace(category)) return false;
             category = category.Trim();
-            if (string.Equals(category, UncategorizedLabel, StringComparison.OrdinalIgnoreCase)) return false;
+            if (string.Equals(category, UncategorizedName, StringComparison.OrdinalIgnoreCase)) return false;
             if (_declaredCategories.Any(c => string.Equals(c, category, StringComparison.OrdinalIgnoreCase))) return false;
             _declaredCategories.Add(category);
             return true;

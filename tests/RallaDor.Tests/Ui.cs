@@ -1,0 +1,87 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using RallaDor;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RallaDor.Tests
+{
+    /// <summary>Runs WinForms code on one STA thread and reaches the program's private members.</summary>
+    static class Ui
+    {
+        public static void Run(Action action)
+        {
+            Exception error = null;
+            var t = new Thread(() => { try { action(); } catch (Exception ex) { error = ex; } });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+            if (error != null) throw new Exception("UI thread failed", error);
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            var type = target as Type ?? target.GetType();
+            var m = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .First(x => x.Name == name && x.GetParameters().Length == args.Length);
+            try { return m.Invoke(target is Type ? null : target, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        public static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        /// <summary>A shown main window, as Main creates it.</summary>
+        public static MainForm Main(string startupFile = null)
+        {
+            var f = new MainForm(startupFile);
+            f.Show();
+            Application.DoEvents();
+            return f;
+        }
+
+        /// <summary>Answers the next modal dialogs by clicking the button with this text (or closing them).</summary>
+        public static System.Windows.Forms.Timer Answer(string buttonText = null)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Modal) continue;
+                    var btn = All(f).OfType<Button>().FirstOrDefault(b => b.Text == buttonText);
+                    if (btn != null) btn.PerformClick(); else f.Close();
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> All(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        public static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "ralladortest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        public static string Page(string dir, string name, int w = 400, int h = 300)
+        {
+            string p = Path.Combine(dir, name);
+            using (var b = new Bitmap(w, h))
+            {
+                using (var g = Graphics.FromImage(b)) g.Clear(Color.LightGray);
+                b.Save(p, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return p;
+        }
+    }
+}
