@@ -34,6 +34,27 @@ namespace RallaDor.Tests
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
+        public static void SetField(object target, string name, object value) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+
+        /// <summary>Closes the main window without the unsaved-changes question.</summary>
+        public static void Close(MainForm f)
+        {
+            SetField(f, "_isDirty", false);
+            f.Close();
+            f.Dispose();
+        }
+
+        /// <summary>Pumps messages until the condition holds (or the time runs out).</summary>
+        public static bool Pump(Func<bool> until, int ms = 8000)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+            return until();
+        }
+
+        public static ImageCanvas Canvas(MainForm f) => Field<ImageCanvas>(f, "_canvas");
+
         public static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 

@@ -1,0 +1,166 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace RallaDor.Tests
+{
+    public class CanvasTests
+    {
+        static MainForm OpenPage(out string dir, out string page)
+        {
+            dir = Ui.TempDir();
+            page = Ui.Page(dir, "p.png");
+            var f = Ui.Main();
+            Ui.Call(f, "LoadFolder", dir);
+            return f;
+        }
+
+        [Fact]
+        public void AddedBubbleIsBurnedIntoEachSavedFormat()
+        {
+            Ui.Run(() =>
+            {
+                var f = OpenPage(out string dir, out string page);
+                AppSettings.SaveDest = SaveDestMode.SiblingFolder;
+                AppSettings.SaveName = SaveNameMode.SameName;
+                AppSettings.BackupOverwritten = false;
+                Ui.Call(f, "AddBubble");
+                var b = Ui.Canvas(f).SelectedBubble;
+                Assert.NotNull(b);
+                foreach (var fmt in new[] { "png", "jpg", "webp" })
+                {
+                    AppSettings.SaveFormat = fmt;
+                    Ui.Call(f, "SaveImage");
+                    string saved = Path.Combine(dir + "_serif", "p." + fmt);
+                    Assert.True(File.Exists(saved), fmt);
+                    using (var bmp = fmt == "webp" ? new WebP().Decode(File.ReadAllBytes(saved)) : new Bitmap(saved))
+                    {
+                        Assert.Equal(new Size(400, 300), bmp.Size);
+                        // The bubble's white fill replaces the grey page inside its frame.
+                        Color c = bmp.GetPixel(b.X + b.W / 2, b.Y + 4 + b.H / 8);
+                        Assert.True(c.R > 240 && c.G > 240, fmt + " " + c);
+                        Color outside = bmp.GetPixel(2, 2);
+                        Assert.InRange(outside.R, 195, 225);
+                    }
+                }
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void EditStateRoundTripRestoresTheSameItems()
+        {
+            Ui.Run(() =>
+            {
+                var f = OpenPage(out string dir, out string page);
+                var c = Ui.Canvas(f);
+                c.AddBubble(new BubbleData { X = 10, Y = 20, W = 120, H = 90, Text = "一行目\r\n二行目", Shape = "burst", Seed = 7, TailTip = new Point(5, 200) });
+                c.AddBubble(new BubbleData { Type = "stamp", StampChar = "♠Q", X = 200, Y = 30, W = 60, H = 60, Rotation = 30, StampColor = Color.Red });
+                c.AddBubble(new BubbleData { Type = "material", MaterialPath = page, X = 250, Y = 150, W = 80, H = 60, MaterialWobble = 40, MaterialColor = Color.Blue, Seed = 3 });
+                string before = c.SerializeState();
+                Ui.Call(f, "SaveEditState");
+                Assert.True(File.Exists(SmmFile.PathFor(page)));
+                Ui.SetField(f, "_isDirty", false);
+                c.ClearImage();
+                Ui.Call(f, "OpenEditState", SmmFile.PathFor(page));
+                Assert.Equal(3, c.Bubbles.Count);
+                Assert.Equal(before, c.SerializeState());
+                Assert.Equal("一行目\r\n二行目", c.Bubbles[0].Text);
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void RestoreSkipsABadEntryInsteadOfThrowing()
+        {
+            Ui.Run(() =>
+            {
+                var c = new ImageCanvas();
+                c.RestoreState("<bubbles><bubble><X>notanumber</X></bubble><bubble><X>5</X><Type>stamp</Type></bubble></bubbles>");
+                Assert.Single(c.Bubbles);
+                Assert.True(c.Bubbles[0].IsStamp);
+                c.RestoreState("not xml");
+                Assert.Empty(c.Bubbles);
+            });
+        }
+
+        [Fact]
+        public void UndoRestoresTheStateBeforeADelete()
+        {
+            Ui.Run(() =>
+            {
+                var f = OpenPage(out _, out _);
+                var c = Ui.Canvas(f);
+                Ui.Call(f, "AddBubble");
+                int x = c.SelectedBubble.X;
+                c.DeleteSelected();
+                Assert.Empty(c.Bubbles);
+                Assert.True(c.CanUndo);
+                Ui.Call(f, "OnKeyDown", f, new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Z));
+                Assert.Single(c.Bubbles);
+                Assert.Equal(x, c.Bubbles[0].X);
+                Assert.Equal(0, c.SelectedIdx);
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void AutoFitSizeShrinksForLongerTextAndGrowsWithTheFrame()
+        {
+            Ui.Run(() =>
+            {
+                var f = OpenPage(out _, out _);
+                var c = Ui.Canvas(f);
+                var shortText = new BubbleData { X = 0, Y = 0, W = 100, H = 200, Text = "あい" };
+                var longText = new BubbleData { X = 0, Y = 0, W = 100, H = 200, Text = "あいうえおかきくけこ" };
+                var bigger = new BubbleData { X = 0, Y = 0, W = 200, H = 400, Text = "あいうえおかきくけこ" };
+                Assert.True(c.FitFontSizePerMille(longText) < c.FitFontSizePerMille(shortText));
+                Assert.Equal(2 * c.FitFontSizePerMille(longText), c.FitFontSizePerMille(bigger), 3);
+                var fixedSize = new BubbleData { AutoFitText = false, FontSize = 50 };
+                Assert.Equal(50, c.FitFontSizePerMille(fixedSize), 3);
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void MaterialScaleIsInscribedAtZeroPaddingAndShrinksWithNegativePadding()
+        {
+            var rect = new BubbleData { Shape = "rect", MaterialPath = "m.png" };
+            var ellipse = new BubbleData { Shape = "ellipse", MaterialPath = "m.png" };
+            Assert.Equal(1.0, ImageCanvas.MaterialScaleX(rect), 6);
+            Assert.Equal(Math.Sqrt(2), ImageCanvas.MaterialScaleY(ellipse), 6);
+            ellipse.MaterialPadX = -20;
+            Assert.True(ImageCanvas.MaterialScaleX(ellipse) < Math.Sqrt(2));
+            Assert.Equal(Math.Sqrt(2), ImageCanvas.MaterialScaleY(ellipse), 6);
+            Assert.Equal(1.0, ImageCanvas.MaterialScaleX(new BubbleData { Shape = "ellipse" }));
+        }
+
+        [Fact]
+        public void HitTestFollowsRotationAndTail()
+        {
+            Ui.Run(() =>
+            {
+                var f = OpenPage(out _, out _);
+                var c = Ui.Canvas(f);
+                c.ClearAll();
+                // A long bar turned 90 degrees stands upright around its centre (200,150).
+                c.AddBubble(new BubbleData { Shape = "blackout", X = 100, Y = 140, W = 200, H = 20, Rotation = 90 });
+                c.AddBubble(new BubbleData { Shape = "ellipse", X = 300, Y = 10, W = 80, H = 60, TailWidth = 80, TailTip = new Point(340, 250) });
+                Func<int, int, int> hit = (x, y) =>
+                {
+                    var r = Ui.Canvas(f);
+                    var view = Ui.Field<MaterialView>(r, "_view");
+                    PointF p = view.ToClient(new PointF(x, y));
+                    return r.HitTestCtrl(Point.Round(p));
+                };
+                Assert.Equal(0, hit(200, 70));
+                Assert.Equal(-1, hit(120, 150));
+                Assert.Equal(1, hit(340, 150));
+                Assert.Equal(-1, hit(20, 280));
+                Ui.Close(f);
+            });
+        }
+    }
+}
