@@ -9,19 +9,43 @@ using RallaDor;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The trial test uses up the saves, so its collection ("zz ...") runs after all others.
+[assembly: TestCollectionOrderer("RallaDor.Tests.ByCollectionName", "RallaDor.Tests")]
 
 namespace RallaDor.Tests
 {
+    public class ByCollectionName : Xunit.ITestCollectionOrderer
+    {
+        public System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(
+            System.Collections.Generic.IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+    }
+
     /// <summary>Runs WinForms code on one STA thread and reaches the program's private members.</summary>
     static class Ui
     {
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+
+        /// <summary>One UI thread for every test, as the program has (Mono's WinForms marshals to the first one).</summary>
+        static Ui()
+        {
+            var t = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (var a in Work.GetConsumingEnumerable()) a();
+            }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
         public static void Run(Action action)
         {
             Exception error = null;
-            var t = new Thread(() => { try { action(); } catch (Exception ex) { error = ex; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
+            using (var done = new ManualResetEventSlim())
+            {
+                Work.Add(() => { try { action(); } catch (Exception ex) { error = ex; } finally { done.Set(); } });
+                done.Wait();
+            }
             if (error != null) throw new Exception("UI thread failed", error);
         }
 
@@ -75,9 +99,10 @@ namespace RallaDor.Tests
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (!f.Modal) continue;
+                    if (!f.Modal || !f.Visible || f.InvokeRequired) continue;
                     var btn = All(f).OfType<Button>().FirstOrDefault(b => b.Text == buttonText);
-                    if (btn != null) btn.PerformClick(); else f.Close();
+                    try { if (btn != null) btn.PerformClick(); else f.Close(); }
+                    catch (Exception) { }
                 }
             };
             timer.Start();
