@@ -77,6 +77,10 @@ namespace RallaDor.Tests
             return until();
         }
 
+        /// <summary>Clicks a button whether or not its tab page is showing.</summary>
+        public static void Click(Control c) =>
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+
         public static ImageCanvas Canvas(MainForm f) => Field<ImageCanvas>(f, "_canvas");
 
         public static T Field<T>(object target, string name) =>

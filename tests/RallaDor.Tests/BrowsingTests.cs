@@ -1,0 +1,65 @@
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RallaDor.Tests
+{
+    public class BrowsingTests
+    {
+        [Fact]
+        public void StartupArgumentOpensTheImageInFileMode()
+        {
+            Ui.Run(() =>
+            {
+                string page = Ui.Page(Ui.TempDir(), "start.png");
+                var f = Ui.Main(page);
+                Assert.True(Ui.Pump(() => Ui.Canvas(f).HasImage));
+                Assert.True(Ui.Field<RadioButton>(f, "_radFileMode").Checked);
+                Assert.Equal(page, Ui.Field<string>(f, "_currentFilePath"));
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void DroppedEditStateReopensItsImageWithTheItems()
+        {
+            Ui.Run(() =>
+            {
+                string dir = Ui.TempDir();
+                string page = Ui.Page(dir, "d.png");
+                var state = new ImageCanvas();
+                state.AddBubble(new BubbleData { X = 5, Y = 5, W = 70, H = 70, Text = "落とした" });
+                SmmFile.Save(SmmFile.PathFor(page), page, state.SerializeState());
+                var f = Ui.Main();
+                Ui.Call(f, "HandleDroppedFile", SmmFile.PathFor(page));
+                var c = Ui.Canvas(f);
+                Assert.True(c.HasImage);
+                Assert.Single(c.Bubbles);
+                Assert.Equal("落とした", c.Bubbles[0].Text);
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void SwitchingToFileModeClearsThePageAndPreviewToggleHidesThumbnails()
+        {
+            Ui.Run(() =>
+            {
+                string dir = Ui.TempDir();
+                Ui.Page(dir, "a.png");
+                var f = Ui.Main();
+                Ui.Call(f, "LoadFolder", dir);
+                Assert.True(Ui.Canvas(f).HasImage);
+                Ui.Call(f, "SetModeRadio", true);
+                Ui.Call(f, "RadMode_CheckedChanged", Ui.Field<RadioButton>(f, "_radFileMode"), System.EventArgs.Empty);
+                Assert.False(Ui.Canvas(f).HasImage);
+                bool shown = AppSettings.ShowThumbnailPanel;
+                Ui.Call(f, "TogglePreviewPanel");
+                Assert.Equal(!shown, AppSettings.ShowThumbnailPanel);
+                Assert.Equal(shown, Ui.Field<SplitContainer>(f, "_splitMain").Panel1Collapsed);
+                Ui.Call(f, "TogglePreviewPanel");
+                Ui.Close(f);
+            });
+        }
+    }
+}
