@@ -96,7 +96,7 @@ namespace RallaDor.Tests
         }
 
         /// <summary>Answers the next modal dialogs by clicking the button with this text (or closing them).</summary>
-        public static System.Windows.Forms.Timer Answer(string buttonText = null)
+        public static System.Windows.Forms.Timer Answer(string buttonText = null, string typeText = null)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += delegate
@@ -104,6 +104,8 @@ namespace RallaDor.Tests
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (!f.Modal || !f.Visible || f.InvokeRequired) continue;
+                    var box = All(f).OfType<TextBox>().FirstOrDefault();
+                    if (typeText != null && box != null) box.Text = typeText;
                     var btn = All(f).OfType<Button>().FirstOrDefault(b => b.Text == buttonText);
                     try { if (btn != null) btn.PerformClick(); else f.Close(); }
                     catch (Exception) { }
