@@ -70,7 +70,7 @@ namespace RallaDor.Tests
         }
 
         [Fact]
-        public void OcrReadsLargeJapaneseCharacters()
+        public void BatchCurationOcrOffersTheWordsOfTheMaterial()
         {
             string dir = Ui.TempDir();
             string path = Path.Combine(dir, "ocr.png");
@@ -85,9 +85,16 @@ namespace RallaDor.Tests
                 }
                 bmp.Save(path);
             }
-            Assert.True(OcrHelper.IsAvailable);
-            string text = OcrHelper.RecognizeAsync(path).Result;
-            Assert.Contains("日本語", text);
+            Ui.Run(() =>
+            {
+                using (var form = new MaterialBatchCurationForm(new System.Collections.Generic.List<string> { path }, MaterialTagStore.Load(dir)))
+                {
+                    form.Show();
+                    var run = (Task)Ui.Call(form, "RunOcrAsync");
+                    Assert.True(Ui.Pump(() => run.IsCompleted, 20000));
+                    Assert.Contains("日本語", Ui.Field<System.Windows.Forms.TextBox>(form, "_txtRename").Text);
+                }
+            });
         }
     }
 }
