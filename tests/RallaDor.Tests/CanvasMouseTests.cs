@@ -28,10 +28,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                string dir = Ui.TempDir();
-                Ui.Page(dir, "p.png", 800, 600);
-                var f = Ui.Main();
-                Ui.Call(f, "LoadFolder", dir);
+                var f = Ui.WithPage(out _, 800, 600);
                 var c = Ui.Canvas(f);
                 c.AddBubble(new BubbleData { X = 100, Y = 100, W = 200, H = 100, TailTip = new Point(80, 300) });
                 c.AddBubble(new BubbleData { Type = "stamp", X = 500, Y = 300, W = 80, H = 80, StampSize = 100 });
@@ -68,10 +65,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                string dir = Ui.TempDir();
-                Ui.Page(dir, "p.png", 800, 600);
-                var f = Ui.Main();
-                Ui.Call(f, "LoadFolder", dir);
+                var f = Ui.WithPage(out _, 800, 600);
                 var c = Ui.Canvas(f);
                 int menus = 0;
                 c.ContextMenuRequested += delegate { menus++; };

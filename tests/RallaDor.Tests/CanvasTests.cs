@@ -8,21 +8,13 @@ namespace RallaDor.Tests
 {
     public class CanvasTests
     {
-        static MainForm OpenPage(out string dir, out string page)
-        {
-            dir = Ui.TempDir();
-            page = Ui.Page(dir, "p.png");
-            var f = Ui.Main();
-            Ui.Call(f, "LoadFolder", dir);
-            return f;
-        }
-
         [Fact]
         public void AddedBubbleIsBurnedIntoEachSavedFormat()
         {
             Ui.Run(() =>
             {
-                var f = OpenPage(out string dir, out string page);
+                var f = Ui.WithPage(out string page);
+                string dir = Path.GetDirectoryName(page);
                 AppSettings.SaveDest = SaveDestMode.SiblingFolder;
                 AppSettings.SaveName = SaveNameMode.SameName;
                 AppSettings.BackupOverwritten = false;
@@ -54,7 +46,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = OpenPage(out string dir, out string page);
+                var f = Ui.WithPage(out string page);
+                string dir = Path.GetDirectoryName(page);
                 var c = Ui.Canvas(f);
                 c.AddBubble(new BubbleData { X = 10, Y = 20, W = 120, H = 90, Text = "一行目\r\n二行目", Shape = "burst", Seed = 7, TailTip = new Point(5, 200) });
                 c.AddBubble(new BubbleData { Type = "stamp", StampChar = "♠Q", X = 200, Y = 30, W = 60, H = 60, Rotation = 30, StampColor = Color.Red });
@@ -91,7 +84,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = OpenPage(out _, out _);
+                var f = Ui.WithPage(out _);
                 var c = Ui.Canvas(f);
                 Ui.Call(f, "AddBubble");
                 int x = c.SelectedBubble.X;
@@ -111,7 +104,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = OpenPage(out _, out _);
+                var f = Ui.WithPage(out _);
                 var c = Ui.Canvas(f);
                 var shortText = new BubbleData { X = 0, Y = 0, W = 100, H = 200, Text = "あい" };
                 var longText = new BubbleData { X = 0, Y = 0, W = 100, H = 200, Text = "あいうえおかきくけこ" };
@@ -142,7 +135,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = OpenPage(out _, out _);
+                var f = Ui.WithPage(out _);
                 var c = Ui.Canvas(f);
                 c.ClearAll();
                 // A long bar turned 90 degrees stands upright around its centre (200,150).

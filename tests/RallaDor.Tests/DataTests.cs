@@ -8,21 +8,12 @@ namespace RallaDor.Tests
 {
     public class DataTests
     {
-        static MainForm WithPage()
-        {
-            string dir = Ui.TempDir();
-            Ui.Page(dir, "p.png");
-            var f = Ui.Main();
-            Ui.Call(f, "LoadFolder", dir);
-            return f;
-        }
-
         [Fact]
         public void AddedWordIsStoredAndDoubleClickAppendsItToTheBubble()
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 string word = "テスト語" + System.Guid.NewGuid().ToString("N").Substring(0, 4);
                 Ui.Field<TextBox>(f, "_txtNewWord").Text = word;
                 Ui.Call(f, "AddWordFromInput");
@@ -42,7 +33,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 string cat = "生成" + System.Guid.NewGuid().ToString("N").Substring(0, 4);
                 WordStore.AddOrGet(cat + "いち", cat); WordStore.AddOrGet(cat + "にい", cat);
                 WordStore.Save();
@@ -61,7 +52,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 var style = new BubbleData { Shape = "rect", StrokeWidth = 7 };
                 TemplateStore.AddOrReplace("テスト型", style, 250f, 100f);
                 Ui.Call(f, "RefreshTemplateCombo", new object[] { null });

@@ -8,16 +8,6 @@ namespace RallaDor.Tests
 {
     public class EditingTests
     {
-        static MainForm WithPage(out ImageCanvas c)
-        {
-            string dir = Ui.TempDir();
-            Ui.Page(dir, "p.png");
-            var f = Ui.Main();
-            Ui.Call(f, "LoadFolder", dir);
-            c = Ui.Canvas(f);
-            return f;
-        }
-
         static void Key(MainForm f, Keys k) => Ui.Call(f, "OnKeyDown", f, new KeyEventArgs(k));
 
         [Fact]
@@ -25,7 +15,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 Ui.Call(f, "AddBubble");
                 Ui.Field<Button>(f, "_btnShapeCloud").PerformClick();
                 Ui.Field<Button>(f, "_btnTailBubble").PerformClick();
@@ -44,7 +35,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 Ui.Field<Button>(f, "_btnShapeBlackout").PerformClick();
                 Ui.Call(f, "AddBubble");
                 var b = c.SelectedBubble;
@@ -61,7 +53,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 Ui.Call(f, "AddBubble");
                 var b = c.SelectedBubble;
                 int x = b.X, y = b.Y;
@@ -80,7 +73,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 c.AddBubble(new BubbleData { X = 10, Y = 10, W = 80, H = 80, Text = "元" });
                 Key(f, Keys.Control | Keys.C);
                 Key(f, Keys.Control | Keys.V);
@@ -100,7 +94,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 Ui.Call(f, "AddBubble");
                 Ui.Call(f, "AddStamp");
                 using (Ui.Answer("Yes")) Ui.Call(f, "ConfirmClearAll");
@@ -115,7 +110,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 Ui.Call(f, "AddBubble");
                 Ui.Call(f, "AddBubble");
                 Ui.Field<ListBox>(f, "_listBubbles").SelectedIndex = 0;
@@ -129,7 +125,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 var spade = Ui.Field<FlowLayoutPanel>(f, "_stampGrid").Controls.OfType<Button>().First(b => (string)b.Tag == "♠Q");
                 Ui.Call(f, "StampBtn_Click", spade, System.EventArgs.Empty);
                 Ui.Call(f, "AddStamp");
@@ -147,7 +144,8 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage(out var c);
+                var f = Ui.WithPage(out _);
+                var c = Ui.Canvas(f);
                 Ui.Call(f, "Canvas_ContextMenuRequested", c, new MouseEventArgs(MouseButtons.Right, 1, 1, 1, 0));
                 var menu = Ui.Field<ContextMenuStrip>(f, "_canvasMenu");
                 Assert.Contains(menu.Items.Cast<ToolStripItem>(), i => i.Text.StartsWith("吹き出しを追加"));

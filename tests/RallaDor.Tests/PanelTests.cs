@@ -8,21 +8,12 @@ namespace RallaDor.Tests
 {
     public class PanelTests
     {
-        static MainForm WithPage()
-        {
-            string dir = Ui.TempDir();
-            Ui.Page(dir, "p.png");
-            var f = Ui.Main();
-            Ui.Call(f, "LoadFolder", dir);
-            return f;
-        }
-
         [Fact]
         public void NewMaterialTagIsAppliedToTheSelectedMaterial()
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 string root = Ui.TempDir();
                 string mat = Ui.Page(root, "m.png", 30, 30);
                 AppSettings.MaterialFolder = root;
@@ -42,7 +33,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 Ui.Field<ComboBox>(f, "_cmbTagTarget").SelectedIndex = 2;
                 using (Ui.Answer("OK", WordStore.UncategorizedName)) Ui.Call(f, "NewTag");
                 Assert.DoesNotContain(WordStore.AllCategories(), kv => kv.Key == WordStore.UncategorizedName);
@@ -55,7 +46,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 Ui.Call(f, "AddBubble");
                 var b = Ui.Canvas(f).SelectedBubble;
                 b.W = 200; b.Shape = "wave";
@@ -75,7 +66,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 AppSettings.ShortcutAddBubble = "Ctrl+F";
                 AppSettings.ShortcutAddStamp = "Ctrl+P";
                 Ui.Call(f, "OnKeyDown", f, new KeyEventArgs(Keys.Control | Keys.F));
@@ -93,7 +84,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 bool seen = false;
                 var t = new Timer { Interval = 300 };
                 t.Tick += delegate
@@ -114,7 +105,7 @@ namespace RallaDor.Tests
         {
             Ui.Run(() =>
             {
-                var f = WithPage();
+                var f = Ui.WithPage(out _);
                 string script = Path.Combine(Ui.TempDir(), "app.sh");
                 string mark = script + ".out";
                 File.WriteAllText(script, "#!/bin/sh\necho \"$1\" > " + mark + "\n");

@@ -95,6 +95,15 @@ namespace RallaDor.Tests
             return f;
         }
 
+        /// <summary>A main window browsing a new folder that holds one page, p.png.</summary>
+        public static MainForm WithPage(out string page, int w = 400, int h = 300)
+        {
+            page = Page(TempDir(), "p.png", w, h);
+            var f = Main();
+            Call(f, "LoadFolder", Path.GetDirectoryName(page));
+            return f;
+        }
+
         /// <summary>Answers the next modal dialogs by clicking the button with this text (or closing them).</summary>
         public static System.Windows.Forms.Timer Answer(string buttonText = null, string typeText = null)
         {
