@@ -203,9 +203,7 @@ namespace RallaDor
                     }
                     else
                     {
-                        using (var ms = new MemoryStream(File.ReadAllBytes(page)))
-                        using (var img = Path.GetExtension(page).ToLowerInvariant() == ".webp" ? new WebP().Decode(ms.ToArray()) : Image.FromStream(ms))
-                            images.Add(new Bitmap(img));
+                        images.Add(ImageCanvas.ReadBitmap(page));
                     }
                     for (int i = 0; i < images.Count; i++)
                     {
