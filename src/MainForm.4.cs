@@ -499,7 +499,7 @@ namespace RallaDor
             });
         }
 
-        private Bitmap MakeThumb(string cp, int size) { EnsureCachedThumb(cp); return ScaleFromCache(cp, size); }
+        private Bitmap MakeThumb(string cp, int size) { InvalidateThumbCache(cp); EnsureCachedThumb(cp); return ScaleFromCache(cp, size); }
 
         private ImageCodecInfo GetEncoder(ImageFormat format) => ImageCodecInfo.GetImageDecoders().FirstOrDefault(c => c.FormatID == format.Guid);
 

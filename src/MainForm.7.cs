@@ -372,6 +372,7 @@ namespace RallaDor
                             _thumbPanel.PerformLayout();
 
                             ApplyRightPanelWidth();
+                            PositionBottomBarControls();
                         } catch { }
                         _splitterReady = true;
 

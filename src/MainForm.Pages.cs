@@ -503,18 +503,7 @@ namespace RallaDor
                 ShowWarn("先に素材フォルダを設定してください"); return;
             }
 
-            var folder = _cmbMaterialFolder.SelectedItem as MaterialFolderItem;
-            string rel = folder == null ? "" : folder.Relative;
-            string dir = string.IsNullOrEmpty(rel) ? root : Path.Combine(root, rel);
-
-            List<string> pool;
-            try
-            {
-                var opt = AppSettings.MaterialIncludeSubfolders
-                    ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-                pool = Directory.EnumerateFiles(dir, "*.png", opt).ToList();
-            }
-            catch (Exception) { pool = new List<string>(); }
+            List<string> pool = _materialList.AllPaths;
 
             if (pool.Count == 0) { ShowWarn("このカテゴリに素材がありません"); return; }
 

@@ -50,14 +50,16 @@ namespace RallaDor.Tests
                 var f = Ui.Main();
                 Ui.Call(f, "LoadFolder", dir);
                 Assert.True(Ui.Canvas(f).HasImage);
+                var preview = Ui.Field<Button>(f, "_btnPreview");
+                bool shown = AppSettings.ShowThumbnailPanel;
+                Ui.Click(preview);
+                Assert.Equal(!shown, AppSettings.ShowThumbnailPanel);
+                Assert.Equal(shown, Ui.Field<SplitContainer>(f, "_splitMain").Panel1Collapsed);
+                Ui.Click(preview);
                 Ui.Call(f, "SetModeRadio", true);
                 Ui.Call(f, "RadMode_CheckedChanged", Ui.Field<RadioButton>(f, "_radFileMode"), System.EventArgs.Empty);
                 Assert.False(Ui.Canvas(f).HasImage);
-                bool shown = AppSettings.ShowThumbnailPanel;
-                Ui.Call(f, "TogglePreviewPanel");
-                Assert.Equal(!shown, AppSettings.ShowThumbnailPanel);
-                Assert.Equal(shown, Ui.Field<SplitContainer>(f, "_splitMain").Panel1Collapsed);
-                Ui.Call(f, "TogglePreviewPanel");
+                Assert.False(preview.Enabled);
                 Ui.Close(f);
             });
         }

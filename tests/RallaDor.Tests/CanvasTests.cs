@@ -8,19 +8,34 @@ namespace RallaDor.Tests
 {
     public class CanvasTests
     {
+        /// <summary>The darkest red value in a small square around (x, y).</summary>
+        static int Darkest(Bitmap bmp, int x, int y, int r = 3)
+        {
+            int min = 255;
+            for (int i = x - r; i <= x + r; i++)
+                for (int j = y - r; j <= y + r; j++)
+                    if (i >= 0 && j >= 0 && i < bmp.Width && j < bmp.Height) min = Math.Min(min, bmp.GetPixel(i, j).R);
+            return min;
+        }
+
         [Fact]
-        public void AddedBubbleIsBurnedIntoEachSavedFormat()
+        public void DefaultBubbleIsBurnedIntoEachSavedFormatWithOutlineTailAndText()
         {
             Ui.Run(() =>
             {
-                var f = Ui.WithPage(out string page);
+                var f = Ui.WithPage(out string page, 1000, 700);
                 string dir = Path.GetDirectoryName(page);
                 AppSettings.SaveDest = SaveDestMode.SiblingFolder;
                 AppSettings.SaveName = SaveNameMode.SameName;
                 AppSettings.BackupOverwritten = false;
+                Ui.Click(Ui.Field<System.Windows.Forms.Button>(f, "_btnShapeEllipse"));
+                Ui.Click(Ui.Field<System.Windows.Forms.Button>(f, "_btnTailNormal"));
+                Ui.Field<System.Windows.Forms.CheckBox>(f, "_chkTailEnabled").Checked = true;
+                Ui.Field<System.Windows.Forms.TextBox>(f, "_txtSerifText").Text = "テスト";
                 Ui.Call(f, "AddBubble");
                 var b = Ui.Canvas(f).SelectedBubble;
-                Assert.NotNull(b);
+                Assert.Equal("ellipse", b.Shape);
+                Point tip = b.GetTailTip();
                 foreach (var fmt in new[] { "png", "jpg", "webp" })
                 {
                     AppSettings.SaveFormat = fmt;
@@ -29,15 +44,58 @@ namespace RallaDor.Tests
                     Assert.True(File.Exists(saved), fmt);
                     using (var bmp = fmt == "webp" ? new WebP().Decode(File.ReadAllBytes(saved)) : new Bitmap(saved))
                     {
-                        Assert.Equal(new Size(400, 300), bmp.Size);
-                        // The bubble's white fill replaces the grey page inside its frame.
-                        Color c = bmp.GetPixel(b.X + b.W / 2, b.Y + 4 + b.H / 8);
+                        Assert.Equal(new Size(1000, 700), bmp.Size);
+                        // The white fill replaces the grey page inside the frame, the outline lies
+                        // just outside its top edge, the tail reaches its tip, and the text is inked.
+                        Color c = bmp.GetPixel(b.X + b.W / 2, b.Y + 10 + b.H / 8);
                         Assert.True(c.R > 240 && c.G > 240, fmt + " " + c);
-                        Color outside = bmp.GetPixel(2, 2);
-                        Assert.InRange(outside.R, 195, 225);
+                        Assert.InRange(bmp.GetPixel(2, 2).R, 195, 225);
+                        Assert.True(Darkest(bmp, b.X + b.W / 2, b.Y - 2) < 90, fmt + " outline");
+                        Assert.True(Darkest(bmp, tip.X, tip.Y) < 90, fmt + " tail");
+                        Assert.True(Darkest(bmp, b.X + b.W / 2, b.Y + b.H / 2, b.H / 5) < 90, fmt + " text");
                     }
                 }
                 Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void RoundRectButtonDrawsARoundedFrameWithItsTail()
+        {
+            Ui.Run(() =>
+            {
+                var f = Ui.WithPage(out _, 1000, 700);
+                Ui.Click(Ui.Field<System.Windows.Forms.Button>(f, "_btnShapeRoundRect"));
+                Ui.Field<System.Windows.Forms.CheckBox>(f, "_chkTailEnabled").Checked = true;
+                Ui.Call(f, "AddBubble");
+                var b = Ui.Canvas(f).SelectedBubble;
+                int m = Math.Min(b.W, b.H);
+                using (var bmp = Ui.Canvas(f).GetComposited())
+                {
+                    // The corner is cut round, but less than an ellipse would cut it.
+                    Assert.InRange(bmp.GetPixel(b.X + m / 40, b.Y + m / 40).R, 195, 225);
+                    Assert.True(bmp.GetPixel(b.X + m / 10, b.Y + m / 10).R > 240);
+                    Point tip = b.GetTailTip();
+                    Assert.True(Darkest(bmp, tip.X, tip.Y) < 90);
+                }
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
+        public void HorizontalLineInkIsCentredInItsBubble()
+        {
+            Ui.Run(() =>
+            {
+                var c = new ImageCanvas();
+                c.LoadImage(Ui.Page(Ui.TempDir(), "h.png", 1000, 500));
+                c.AddBubble(new BubbleData { Shape = "none", TextDirection = "horizontal", Text = "横書きのセリフ", AutoFitText = false, FontSize = 40, X = 100, Y = 132, W = 600, H = 200, TailEnabled = false });
+                using (var bmp = c.GetComposited())
+                {
+                    var inked = Enumerable.Range(0, bmp.Height).Where(y => Enumerable.Range(100, 600).Any(x => bmp.GetPixel(x, y).R < 100)).ToList();
+                    Assert.NotEmpty(inked);
+                    Assert.InRange((inked.First() + inked.Last()) / 2.0, 232 - 3, 232 + 3);
+                }
             });
         }
 

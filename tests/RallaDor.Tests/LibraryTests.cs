@@ -41,6 +41,35 @@ namespace RallaDor.Tests
         }
 
         [Fact]
+        public void GachaSelectsOnlyFromTheListedMaterials()
+        {
+            Ui.Run(() =>
+            {
+                var f = WithMaterials(out string root, out string mat);
+                File.Copy(mat, Path.Combine(root, "ほし.png"));
+                Directory.CreateDirectory(Path.Combine(root, MaterialTrash.FolderName));
+                File.Copy(mat, Path.Combine(root, MaterialTrash.FolderName, "ゴミ.png"));
+                var tags = MaterialTagStore.Load(root);
+                tags.Add(mat, "記号");
+                tags.Save();
+                AppSettings.MaterialIncludeSubfolders = true;
+                Ui.Call(f, "RefreshMaterialList");
+                var tagCombo = Ui.Field<ComboBox>(f, "_cmbMaterialTag");
+                tagCombo.SelectedItem = tagCombo.Items.Cast<object>().First(x => x.ToString().Contains("記号"));
+                var list = Ui.Field<MaterialLibraryView>(f, "_materialList");
+                Assert.True(Ui.Pump(() => list.AllPaths.Count == 1));
+                var status = Ui.Field<Label>(f, "_lblStatus");
+                for (int i = 0; i < 12; i++)
+                {
+                    Ui.Call(f, "GachaSelectMaterial");
+                    Assert.Contains("ハート", status.Text);
+                    Assert.Equal(mat, list.SelectedPath);
+                }
+                Ui.Close(f);
+            });
+        }
+
+        [Fact]
         public void DeletedMaterialGoesToTheTrash()
         {
             Ui.Run(() =>

@@ -72,18 +72,28 @@ namespace RallaDor.Tests
         }
 
         [Fact]
-        public void ExternalSaveOfTheOpenImageIsReloadedOnRequest()
+        public void ExternalSaveOfTheOpenImageIsReloadedOnRequestWithItsThumbnail()
         {
             Ui.Run(() =>
             {
                 var f = Ui.WithPage(out string page);
                 Ui.Call(f, "AddBubble");
+                Func<System.Drawing.Bitmap> thumb = () => Ui.Field<FlowLayoutPanel>(f, "_thumbPanel").Controls.OfType<PictureBox>()
+                    .Where(p => p.Tag is int i && i == 0).Select(p => p.Image as System.Drawing.Bitmap).FirstOrDefault();
+                Assert.True(Ui.Pump(() => thumb() != null));
                 Ui.SetField(f, "_externalWatchPath", page);
                 Ui.SetField(f, "_externalWatchWriteTimeUtc", File.GetLastWriteTimeUtc(page));
+                // The external app paints the page red.
+                using (var red = new System.Drawing.Bitmap(400, 300))
+                {
+                    using (var g = System.Drawing.Graphics.FromImage(red)) g.Clear(System.Drawing.Color.Red);
+                    red.Save(page, System.Drawing.Imaging.ImageFormat.Png);
+                }
                 File.SetLastWriteTimeUtc(page, DateTime.UtcNow.AddMinutes(1));
                 using (Ui.Answer("Yes")) Ui.Call(f, "CheckExternalAppUpdate");
                 Assert.Empty(Ui.Canvas(f).Bubbles);
                 Assert.True(Ui.Canvas(f).HasImage);
+                Assert.True(Ui.Pump(() => { var t = thumb(); return t != null && t.GetPixel(t.Width / 2, t.Height / 2).G < 80; }));
                 Ui.Close(f);
             });
         }

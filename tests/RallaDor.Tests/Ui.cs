@@ -29,6 +29,12 @@ namespace RallaDor.Tests
         /// <summary>One UI thread for every test, as the program has (Mono's WinForms marshals to the first one).</summary>
         static Ui()
         {
+            // Under the test runner the program's data folder is the test host's, kept from run to run;
+            // each run starts without the files that an earlier run left there, as on a new machine.
+            foreach (var name in new[] { "settings.xml", "words.xml", "templates.xml" })
+                File.Delete(Path.Combine(Application.StartupPath, name));
+            if (Directory.Exists(Path.Combine(Application.StartupPath, "backup")))
+                Directory.Delete(Path.Combine(Application.StartupPath, "backup"), true);
             var t = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
