@@ -316,14 +316,14 @@ namespace RallaDor
             if (radio != null && !radio.Checked) return;
 
             // 未保存変更があれば確認
-            if (IsFileMode && _isDirty &&
+            if (_isDirty &&
                 MessageBox.Show(this, "変更が保存されていません。モードを切り替えますか？",
                     "RallaDor", MessageBoxButtons.YesNo, MessageBoxIcon.Question,
                     MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
-                // The user cancelled, so this puts the radios back to file mode without raising
-                // events. The mode stays as it was.
-                SetModeRadio(false);   // 元に戻す
+                // The user cancelled, so this puts the radios back to the mode that was left,
+                // without raising events. The mode stays as it was.
+                SetModeRadio(!IsFileMode);   // 元に戻す
                 return;
             }
 
@@ -593,7 +593,6 @@ namespace RallaDor
             if (!File.Exists(path)) return;
             if (!SupportedExts.Contains(Path.GetExtension(path).ToLower())) return;
 
-            _currentFilePath = path;
             // フォルダ一覧にも登録
             string folder = Path.GetDirectoryName(path);
             // Loading a different folder first makes the image appear in the list and thumbnails.
@@ -607,6 +606,7 @@ namespace RallaDor
                 LoadImageByIndex(idx);
             else
             {
+                _currentFilePath = path;
                 _canvas.LoadImage(path);
                 TryRestoreEditState(path);
                 _isDirty = false;

@@ -362,9 +362,11 @@ namespace RallaDor
                     {
                         case "jpg":
                             var codec = GetEncoder(ImageFormat.Jpeg);
-                            var encParams = new EncoderParameters(1);
-                            encParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)AppSettings.SaveQuality);
-                            bmp.Save(savePath, codec, encParams);
+                            using (var encParams = new EncoderParameters(1))
+                            {
+                                encParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)AppSettings.SaveQuality);
+                                bmp.Save(savePath, codec, encParams);
+                            }
                             break;
                         case "webp":
                             using (var wp = new WebP()) wp.Save(bmp, savePath, AppSettings.SaveQuality);
@@ -501,7 +503,7 @@ namespace RallaDor
 
         private Bitmap MakeThumb(string cp, int size) { InvalidateThumbCache(cp); EnsureCachedThumb(cp); return ScaleFromCache(cp, size); }
 
-        private ImageCodecInfo GetEncoder(ImageFormat format) => ImageCodecInfo.GetImageDecoders().FirstOrDefault(c => c.FormatID == format.Guid);
+        private ImageCodecInfo GetEncoder(ImageFormat format) => ImageCodecInfo.GetImageEncoders().FirstOrDefault(c => c.FormatID == format.Guid);
 
         // --- Keyboard ---
         // 今フォーカスを持っているコントロール（無ければ null）。

@@ -128,7 +128,7 @@ namespace RallaDor
             // "".
             string root = Path.GetFullPath(materialFolder).TrimEnd(Path.DirectorySeparatorChar);
             string dir = Path.GetFullPath(Path.GetDirectoryName(materialPath) ?? "");
-            if (!dir.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (!(dir + Path.DirectorySeparatorChar).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return;
 
             string relative = dir
@@ -809,10 +809,11 @@ namespace RallaDor
                     : hovered;
             }
 
+            // Dropped onto itself, the tag stays where it is.
+            if (string.Equals(anchor, dragged.Name, StringComparison.Ordinal)) return;
             order.Remove(dragged.Name);
-            // The dragged name has already been removed, so dropping it onto itself gives IndexOf
-            // -1, and Math.Max turns that into the front of the list. Without the clamp, Insert
-            // would throw.
+            // An anchor missing from the order gives IndexOf -1, and Math.Max turns that into the
+            // front of the list. Without the clamp, Insert would throw.
             int insertAt = anchor == null ? order.Count : Math.Max(0, order.IndexOf(anchor));
             order.Insert(insertAt, dragged.Name);
 

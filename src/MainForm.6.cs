@@ -310,6 +310,11 @@ namespace RallaDor {
     }
 
     private void ApplySerifGeneration() {
+      bool isCat = GenTargetIsCategory;
+      if (_genSelectedName == null) { ShowWarn(isCat ? "カテゴリを選んでください" : "タグを選んでください"); return; }
+      List<string> pool = (isCat ? WordStore.InCategory(_genSelectedName) : WordStore.WithTag(_genSelectedName))
+        .Select(w => w.Text).ToList();
+      if (pool.Count == 0) { ShowWarn("この" + (isCat ? "カテゴリ" : "タグ") + "に単語がありません"); return; }
       var b = _canvas.SelectedBubble;
       // With no speech bubble selected, one is added first so generation still has a target; if
       // adding did not leave a bubble selected, nothing happens.
@@ -318,11 +323,6 @@ namespace RallaDor {
         b = _canvas.SelectedBubble;
         if (b == null || !b.IsBubble) return;
       }
-      bool isCat = GenTargetIsCategory;
-      if (_genSelectedName == null) { ShowWarn(isCat ? "カテゴリを選んでください" : "タグを選んでください"); return; }
-      List<string> pool = (isCat ? WordStore.InCategory(_genSelectedName) : WordStore.WithTag(_genSelectedName))
-        .Select(w => w.Text).ToList();
-      if (pool.Count == 0) { ShowWarn("この" + (isCat ? "カテゴリ" : "タグ") + "に単語がありません"); return; }
       // The spin-box value is capped by the pool size, so asking for 5 words from a category of 3
       // gives 3 words rather than failing.
       int count = Math.Min((int)_numGenCount.Value, pool.Count);

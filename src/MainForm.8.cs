@@ -400,7 +400,7 @@ namespace RallaDor
         /// <summary>設定画面の倍率変更を反映する。</summary>
         private void ApplyUiScaleSetting()
         {
-            // 表示倍率は常にモニタの DPI に従う
+            // 表示倍率は設定（モニタの DPI に合わせるか・さらに拡大）から決める
             float target = UiScaler.ScaleForDpi((uint)_currentDpi);
             if (ApplyScaleTarget(target, null))
                 ShowStatus($"表示倍率を変更しました（実際の倍率 {(int)(target * 100f)}%）");

@@ -255,29 +255,36 @@ namespace RallaDor
                         e.Graphics.DrawRectangle(pen, 1, 1, box.Width - 3, box.Height - 3);
                 }
             };
-            new ToolTip().SetToolTip(pb, Path.GetFileName(path));
+            var tip = new ToolTip();
+            tip.SetToolTip(pb, Path.GetFileName(path));
+            pb.Disposed += (s, e) => tip.Dispose();
             return pb;
         }
 
         private Bitmap ScaleFromCache(string path, int size)
         {
             Bitmap fitted;
-            lock (_thumbCache) _thumbCache.TryGetValue(path, out fitted);
-            if (fitted == null) return null;
-
-            // The fitted image is scaled again so its long side equals the requested size. The box
-            // uses Zoom, so a non-square result is letterboxed.
-            float aspect = (float)fitted.Width / fitted.Height;
-            int w = aspect > 1f ? size : Math.Max(1, (int)(size * aspect));
-            int h = aspect > 1f ? Math.Max(1, (int)(size / aspect)) : size;
-
-            var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (var g = Graphics.FromImage(bmp))
+            // The cached bitmap is read under the lock, so no other thread draws it at the same
+            // time or disposes it meanwhile.
+            lock (_thumbCache)
             {
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                g.DrawImage(fitted, 0, 0, w, h);
+                _thumbCache.TryGetValue(path, out fitted);
+                if (fitted == null) return null;
+
+                // The fitted image is scaled again so its long side equals the requested size. The
+                // box uses Zoom, so a non-square result is letterboxed.
+                float aspect = (float)fitted.Width / fitted.Height;
+                int w = aspect > 1f ? size : Math.Max(1, (int)(size * aspect));
+                int h = aspect > 1f ? Math.Max(1, (int)(size / aspect)) : size;
+
+                var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                using (var g = Graphics.FromImage(bmp))
+                {
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.DrawImage(fitted, 0, 0, w, h);
+                }
+                return bmp;
             }
-            return bmp;
         }
 
         private void RebuildThumbControls(int size)
@@ -371,6 +378,9 @@ namespace RallaDor
 
         private void ResizeThumbnails(int size)
         {
+            // While the background load runs, it is restarted at the new size instead, so its
+            // boxes are not added on top of the rebuilt ones.
+            if (_thumbLoading) { RefreshThumbnails(false); return; }
             RebuildThumbControls(size);
         }
 

@@ -37,6 +37,22 @@ namespace RallaDor.Tests
                 Assert.Single(c.Bubbles);
                 Assert.Equal("落とした", c.Bubbles[0].Text);
                 Ui.Close(f);
+
+                // Dropped while another page of the folder has items: each page keeps its own state.
+                string other = Ui.Page(dir, "c.png");
+                f = Ui.Main();
+                Ui.Call(f, "LoadFolder", dir);
+                Ui.Call(f, "AddBubble");
+                Ui.Call(f, "AddBubble");
+                Ui.SetField(f, "_isDirty", false);
+                AppSettings.SmmAutoSave = 2;
+                Ui.Call(f, "HandleDroppedFile", SmmFile.PathFor(page));
+                AppSettings.SmmAutoSave = 0;
+                c = Ui.Canvas(f);
+                Assert.Equal(page, Ui.Field<string>(f, "_currentFilePath"));
+                Assert.Equal("落とした", Assert.Single(c.Bubbles).Text);
+                Assert.True(File.Exists(SmmFile.PathFor(other)));
+                Ui.Close(f);
             });
         }
 
@@ -60,6 +76,13 @@ namespace RallaDor.Tests
                 Ui.Call(f, "RadMode_CheckedChanged", Ui.Field<RadioButton>(f, "_radFileMode"), System.EventArgs.Empty);
                 Assert.False(Ui.Canvas(f).HasImage);
                 Assert.False(preview.Enabled);
+
+                // Leaving file mode with unsaved changes asks first; "No" keeps the page in file mode.
+                Ui.Call(f, "OpenFileInFileMode", Path.Combine(dir, "a.png"));
+                Ui.Call(f, "AddBubble");
+                using (Ui.Answer("No")) Ui.Field<RadioButton>(f, "_radFolderMode").Checked = true;
+                Assert.True(Ui.Field<RadioButton>(f, "_radFileMode").Checked);
+                Assert.Single(Ui.Canvas(f).Bubbles);
                 Ui.Close(f);
             });
         }
