@@ -227,6 +227,7 @@ namespace RallaDor
             _btnOcr.Click += async (s, e) => await RunOcrAsync();
 
             Load += (s, e) => RefreshView();
+            Disposed += (s, e) => _pic.Image?.Dispose();
         }
 
         /// <summary>開いたときに名前入力欄へフォーカスを置く。</summary>
@@ -340,6 +341,8 @@ namespace RallaDor
             try
             {
                 string text = await OcrHelper.RecognizeAsync(p);
+                // 読み取り中に別の行へ移ったときは、前の画像の結果を今の行へ入れない
+                if (!string.Equals(p, CurrentPath, StringComparison.Ordinal)) return;
                 if (string.IsNullOrEmpty(text))
                 {
                     MessageBox.Show(this, "文字を認識できませんでした。", "OCR", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -635,7 +638,7 @@ namespace RallaDor
                 // File.Move would throw if the target exists; the check turns that into a counted
                 // failure and never overwrites. A collision can still arise after ConfirmRename,
                 // for example when another pending rename frees or takes a name.
-                if (File.Exists(dst))
+                if (File.Exists(dst) && !string.Equals(src, dst, StringComparison.OrdinalIgnoreCase))
                 {
                     renFail++;
                     continue;

@@ -164,9 +164,8 @@ namespace RallaDor
             {
                 try
                 {
-                    var opt = includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-                    // ゴミ箱へ移した素材は一覧に出さない。
-                    var found = Directory.EnumerateFiles(root, "*.png", opt)
+                    // ゴミ箱へ移した素材は一覧に出さない。読めないサブフォルダは飛ばす。
+                    var found = MaterialFolders.PngFiles(root, includeSubfolders)
                         .Where(f => !MaterialTrash.IsPathInTrash(f));
                     if (filter != null)
                         found = found.Where(filter);
@@ -323,6 +322,7 @@ namespace RallaDor
         private void MakeThumb(object state)
         {
             string path = (string)state;
+            int tile = _tile;
             Bitmap thumb = null;
             try
             {
@@ -332,7 +332,7 @@ namespace RallaDor
                 {
                     // Fits inside the tile keeping aspect ratio: a 400x200 image with a 84 tile
                     // gives s=0.21, 84x42.
-                    double s = Math.Min((double)_tile / src.Width, (double)_tile / src.Height);
+                    double s = Math.Min((double)tile / src.Width, (double)tile / src.Height);
                     int w = Math.Max(1, (int)(src.Width * s)), h = Math.Max(1, (int)(src.Height * s));
                     thumb = new Bitmap(w, h);
                     using (var g = Graphics.FromImage(thumb))
@@ -355,9 +355,10 @@ namespace RallaDor
                     thumb?.Dispose();
                     return;
                 }
-                // Reads _tile at build time; a thumb started before a TileSize change can still
-                // land at the old size.
-                if (thumb != null) _thumbs[path] = thumb;
+                // A thumb built before a TileSize change is dropped, so the next paint builds it
+                // again at the new size.
+                if (thumb != null && tile == _tile) _thumbs[path] = thumb;
+                else thumb?.Dispose();
             }
             try
             {

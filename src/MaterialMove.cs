@@ -201,7 +201,7 @@ namespace RallaDor
             {
                 // Trash files are skipped here and trash folders below, so neither counts nor
                 // shows.
-                foreach (var f in Directory.EnumerateFiles(rootFull, "*.png", SearchOption.AllDirectories))
+                foreach (var f in PngFiles(rootFull, true))
                 {
                     if (MaterialTrash.IsPathInTrash(f)) continue;
                     string dir = Path.GetDirectoryName(f);
@@ -220,7 +220,7 @@ namespace RallaDor
                 }
 
                 list.Add(Make("(基準)", "", rootFull, direct, all));
-                foreach (var dir in Directory.EnumerateDirectories(rootFull, "*", SearchOption.AllDirectories)
+                foreach (var dir in ReadableFolders(rootFull, true).Skip(1)
                                               .Where(d => !MaterialTrash.IsPathInTrash(d))
                                               .OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
                 {
@@ -263,6 +263,30 @@ namespace RallaDor
         private static int Get(Dictionary<string, int> map, string key)
         {
             int v; map.TryGetValue(key.TrimEnd(Path.DirectorySeparatorChar), out v); return v;
+        }
+
+        /// <summary>dir とその下のフォルダ（sub のときだけ）。読めないフォルダの中は飛ばす。</summary>
+        private static List<string> ReadableFolders(string dir, bool sub)
+        {
+            var list = new List<string> { dir };
+            if (!sub) return list;
+            try { foreach (var d in Directory.GetDirectories(dir)) list.AddRange(ReadableFolders(d, true)); }
+            catch (UnauthorizedAccessException) { }
+            catch (IOException) { }
+            return list;
+        }
+
+        /// <summary>root（sub のときは配下も）の png。読めないフォルダは飛ばして残りを返す。</summary>
+        public static IEnumerable<string> PngFiles(string root, bool sub)
+        {
+            foreach (var d in ReadableFolders(root, sub))
+            {
+                string[] files;
+                try { files = Directory.GetFiles(d, "*.png"); }
+                catch (UnauthorizedAccessException) { continue; }
+                catch (IOException) { continue; }
+                foreach (var f in files) yield return f;
+            }
         }
 
         private static string ParentOrNull(string dir, string rootFull)

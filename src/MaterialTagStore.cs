@@ -249,7 +249,12 @@ namespace RallaDor
             foreach (var ts in _tags.Values)
                 if (ts.Remove(from)) { ts.Add(to); _dirty = true; }
             int di = _declared.FindIndex(t => string.Equals(t, from, StringComparison.OrdinalIgnoreCase));
-            if (di >= 0) { _declared.RemoveAt(di); _dirty = true; }
+            if (di >= 0)
+            {
+                _declared.RemoveAt(di); _dirty = true;
+                // The new name takes the old one's place in the order, unless it is declared already.
+                if (!_declared.Any(t => string.Equals(t, to, StringComparison.OrdinalIgnoreCase))) _declared.Insert(di, to);
+            }
             // If from was not declared, this only declares to.
             Declare(to);
         }
@@ -341,9 +346,8 @@ namespace RallaDor
         /// <summary>実ファイルが消えているエントリ（タグ・最終使用の両方）を捨てる。件数を返す。</summary>
         public int Prune()
         {
-            if (string.IsNullOrEmpty(_root)) return 0;
-            // Unlike Relink, a missing root folder is not checked here, so every entry counts as
-            // gone and is removed.
+            // A missing root folder (an unplugged drive, say) removes nothing, as in Relink.
+            if (string.IsNullOrEmpty(_root) || !Directory.Exists(_root)) return 0;
             var gone = _tags.Keys.Concat(_used.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
                 .Where(k => !File.Exists(System.IO.Path.Combine(_root, k))).ToList();
             foreach (string k in gone)

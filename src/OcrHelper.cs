@@ -78,7 +78,7 @@ namespace RallaDor
                         using (Graphics g = Graphics.FromImage(big))
                         {
                             g.Clear(Color.White);
-                            g.DrawImage(src, pad, pad);
+                            g.DrawImage(src, pad, pad, src.Width, src.Height);
                         }
                         big.Save(padded, ImageFormat.Png);
                     }
@@ -88,13 +88,15 @@ namespace RallaDor
                 using (IRandomAccessStream stream = await file.OpenAsync(FileAccessMode.Read))
                 {
                     BitmapDecoder decoder = await BitmapDecoder.CreateAsync(stream);
-                    SoftwareBitmap bmp = await decoder.GetSoftwareBitmapAsync();
-                    // _engine is non-null here because IsAvailable returned true above.
-                    OcrResult result = await _engine.RecognizeAsync(bmp);
-                    string text = result.Text ?? "";
-                    // 日本語は単語の間に空白を入れないことが多いので、
-                    // 空白と全角スペースを取り除く
-                    return text.Replace(" ", "").Replace("\u3000", "");
+                    using (SoftwareBitmap bmp = await decoder.GetSoftwareBitmapAsync())
+                    {
+                        // _engine is non-null here because IsAvailable returned true above.
+                        OcrResult result = await _engine.RecognizeAsync(bmp);
+                        string text = result.Text ?? "";
+                        // 日本語は単語の間に空白を入れないことが多いので、
+                        // 空白と全角スペースを取り除く
+                        return text.Replace(" ", "").Replace("\u3000", "");
+                    }
                 }
             }
             catch (Exception)

@@ -57,10 +57,11 @@ namespace Windows.Storage
 
 namespace Windows.Graphics.Imaging
 {
-    public sealed class SoftwareBitmap
+    public sealed class SoftwareBitmap : IDisposable
     {
         internal SoftwareBitmap(string path) { SourcePath = path; }
         internal string SourcePath { get; }
+        public void Dispose() { }
     }
 
     public sealed class BitmapDecoder

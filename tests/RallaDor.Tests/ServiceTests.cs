@@ -87,12 +87,22 @@ namespace RallaDor.Tests
             }
             Ui.Run(() =>
             {
-                using (var form = new MaterialBatchCurationForm(new System.Collections.Generic.List<string> { path }, MaterialTagStore.Load(dir)))
+                string next = Ui.Page(dir, "tsugi.png");
+                using (var form = new MaterialBatchCurationForm(new System.Collections.Generic.List<string> { path, next }, MaterialTagStore.Load(dir)))
                 {
                     form.Show();
                     var run = (Task)Ui.Call(form, "RunOcrAsync");
                     Assert.True(Ui.Pump(() => run.IsCompleted, 20000));
-                    Assert.Contains("日本語", Ui.Field<System.Windows.Forms.TextBox>(form, "_txtRename").Text);
+                    var box = Ui.Field<System.Windows.Forms.TextBox>(form, "_txtRename");
+                    Assert.Contains("日本語", box.Text);
+
+                    // Moving on to the next row while the reading runs: its text stays out of that row.
+                    box.Text = Ui.Field<string>(form, "_renameBaseline");
+                    run = (Task)Ui.Call(form, "RunOcrAsync");
+                    Ui.Call(form, "MoveNext");
+                    Assert.True(Ui.Pump(() => run.IsCompleted, 20000));
+                    Assert.Equal(next, form.CurrentPath);
+                    Assert.DoesNotContain("日本語", box.Text);
                 }
             });
         }
