@@ -390,7 +390,8 @@ namespace RallaDor
                 // existence, unlike the history entries above.
                 if (!string.IsNullOrEmpty(LastFolder) && !FolderHistory.Contains(LastFolder)) FolderHistory.Insert(0, LastFolder);
             }
-            catch { }
+            // 読めなかった設定ファイルは、次の保存で上書きされる前に backup フォルダへ退避しておく
+            catch { DataBackup.Run(out _, out _); }
         }
         public static void Save()
         {

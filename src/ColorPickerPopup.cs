@@ -195,6 +195,7 @@ namespace RallaDor
             }
             var tip = new ToolTip();
             tip.SetToolTip(sw, empty ? "（空き）" : ColorToHex(color));
+            sw.Disposed += (s, e) => tip.Dispose();
             bool dragged = false;
             // A completed drag also raises Click on mouse-up. The dragged flag stops that click
             // from picking the colour and closing the popup.
@@ -267,6 +268,7 @@ namespace RallaDor
             if (SameColor(color, current)) { sw.Padding = new Padding(2); sw.Paint += (s, e) => DrawSelection(s, e); }
             var tip = new ToolTip();
             tip.SetToolTip(sw, ColorToHex(color));
+            sw.Disposed += (s, e) => tip.Dispose();
             sw.Click += (s, e) => { Picked = color; _accepted = true; Close(); };
             return sw;
         }

@@ -149,7 +149,11 @@ namespace RallaDor
             sec.Panel.SuspendLayout();
             // Rows are rebuilt from the stored list each time, so every row's handlers capture the
             // item object it edits; removal goes by that object, not by index.
+            var old = new Control[sec.Panel.Controls.Count];
+            sec.Panel.Controls.CopyTo(old, 0);
             sec.Panel.Controls.Clear();
+            // 外した行は、押された削除ボタンの処理が終わってから解放する
+            if (old.Length > 0) BeginInvoke((Action)(() => { foreach (Control c in old) c.Dispose(); }));
             foreach (EndInsertItem item in sec.GetList())
                 sec.Panel.Controls.Add(BuildItemRow(sec, item));
             sec.Panel.ResumeLayout(true);

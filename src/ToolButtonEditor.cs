@@ -37,7 +37,7 @@ namespace RallaDor
         public static readonly Keys[] Reserved = new[]
         {
             Keys.Z | Keys.Control, Keys.S | Keys.Control, Keys.C | Keys.Control, Keys.V | Keys.Control,
-            Keys.D | Keys.Control, Keys.ShiftKey | Keys.Space | Keys.Control, Keys.NumPad0 | Keys.Control,
+            Keys.D | Keys.Control, Keys.D0 | Keys.Control, Keys.NumPad0 | Keys.Control,
         };
 
         public static string Format(Keys k)
@@ -74,6 +74,9 @@ namespace RallaDor
             result = Keys.None;
             if (string.IsNullOrWhiteSpace(s)) return false;
             Keys mods = Keys.None, baseKey = Keys.None;
+            // The plus key itself is written last, as in "Ctrl++" from Format.
+            s = s.Trim();
+            if (s.EndsWith("++")) { baseKey = Keys.Oemplus; s = s.Substring(0, s.Length - 2); }
             // Modifier names are matched without regard to case. Empty segments, as in "Ctrl++A",
             // are skipped.
             foreach (var raw in s.Split('+'))

@@ -42,7 +42,8 @@ namespace RallaDor
                 }
                 ReadFrom(XDocument.Load(StorePath).Root);
             }
-            catch (Exception) { }
+            // 読めなかったファイルは、次の保存で上書きされる前に backup フォルダへ退避しておく
+            catch (Exception) { DataBackup.Run(out _, out _); }
         }
 
         private static void ReadFrom(XElement? root)
@@ -84,8 +85,9 @@ namespace RallaDor
                 var text = (string?)el.Attribute("text");
                 if (string.IsNullOrEmpty(text)) continue;
                 var w = new Word { Text = text, Category = (string?)el.Attribute("category") ?? "" };
-                var used = (DateTime?)el.Attribute("used");
-                if (used.HasValue) w.Used = used.Value;
+                // A date that cannot be read is left out; the word itself still loads.
+                if (DateTime.TryParse((string?)el.Attribute("used"), System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.RoundtripKind, out DateTime used)) w.Used = used;
                 foreach (var v in el.Elements("t").Select(t => t.Value).Where(v => !string.IsNullOrWhiteSpace(v)))
                 {
                     w.Tags.Add(v);
@@ -166,7 +168,13 @@ namespace RallaDor
                 if (File.Exists(StorePath)) File.Replace(tmp, StorePath, null);
                 else File.Move(tmp, StorePath);
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // 保存できなかったときは一時ファイルを残さず、そのことを知らせる
+                try { File.Delete(StorePath + ".tmp"); } catch (Exception) { }
+                System.Windows.Forms.MessageBox.Show("単語データを保存できませんでした。\n\n" + ex.Message, "RallaDor",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
         }
 
         private static XElement MakeEntry(Word w)

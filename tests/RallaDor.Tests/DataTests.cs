@@ -25,6 +25,37 @@ namespace RallaDor.Tests
                 Ui.Call(f, "InsertWordFromList");
                 Assert.Equal(word, Ui.Canvas(f).SelectedBubble.Text);
                 Ui.Close(f);
+
+                // A save that can't be written says so and leaves the file as it was.
+                string kept = File.ReadAllText(WordStore.StorePath);
+                Directory.CreateDirectory(WordStore.StorePath + ".tmp");
+                bool told = false;
+                using (var t = new Timer { Interval = 200 })
+                {
+                    t.Tick += delegate
+                    {
+                        foreach (Form m in Application.OpenForms.Cast<Form>().ToList())
+                            if (m.Modal && m.Text == "RallaDor") { told = true; m.Close(); }
+                    };
+                    t.Start();
+                    WordStore.DeclareTag("書けない");
+                    WordStore.Save();
+                }
+                Directory.Delete(WordStore.StorePath + ".tmp");
+                Assert.True(told);
+                Assert.Equal(kept, File.ReadAllText(WordStore.StorePath));
+
+                // A date that can't be read costs only that date; an unreadable file goes to the backup folder before it is written over.
+                File.WriteAllText(WordStore.StorePath, "<words><w text=\"一\" used=\"きのう\" /><w text=\"二\" /></words>");
+                WordStore.Load();
+                Assert.Equal(new[] { "一", "二" }, WordStore.Words.Select(w => w.Text).OrderBy(x => x, System.StringComparer.Ordinal));
+                File.WriteAllText(WordStore.StorePath, "<words><w text=");
+                WordStore.Load();
+                WordStore.Save();
+                Assert.Contains(Directory.GetFiles(Path.Combine(Application.StartupPath, DataBackup.FolderName), "words.xml", SearchOption.AllDirectories),
+                    p => File.ReadAllText(p) == "<words><w text=");
+                File.WriteAllText(WordStore.StorePath, kept);
+                WordStore.Load();
             });
         }
 

@@ -75,6 +75,10 @@ namespace RallaDor.Tests
                 Assert.Equal(2, c.Bubbles.Count);
                 Assert.True(c.Bubbles[0].IsBubble);
                 Assert.True(c.Bubbles[1].IsStamp);
+                AppSettings.ShortcutAddBubble = "Ctrl++";   // the plus key as the settings dialog writes it
+                Ui.Call(f, "OnKeyDown", f, new KeyEventArgs(Keys.Control | Keys.Oemplus));
+                AppSettings.ShortcutAddBubble = "Ctrl+F";
+                Assert.Equal(3, c.Bubbles.Count);
                 Ui.Close(f);
             });
         }
