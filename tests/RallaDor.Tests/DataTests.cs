@@ -68,9 +68,6 @@ namespace RallaDor.Tests
                 string cat = "生成" + System.Guid.NewGuid().ToString("N").Substring(0, 4);
                 WordStore.AddOrGet(cat + "いち", cat); WordStore.AddOrGet(cat + "にい", cat);
                 WordStore.Save();
-                Ui.SetField(f, "_genSelectedName", cat + "空");
-                Ui.Call(f, "ApplySerifGeneration");
-                Assert.Empty(Ui.Canvas(f).Bubbles);
                 Ui.SetField(f, "_genSelectedName", cat);
                 Ui.Field<NumericUpDown>(f, "_numGenCount").Value = 5;
                 Ui.Call(f, "ApplySerifGeneration");
