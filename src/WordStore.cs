@@ -150,6 +150,7 @@ namespace RallaDor
 
         public static void Save()
         {
+            string tmp = StorePath + ".tmp";
             try
             {
                 var doc = new XDocument(new XElement("words",
@@ -163,7 +164,6 @@ namespace RallaDor
                             new XElement("wordItems", p.WordItems.Select(MakeEndInsertItemEl)),
                             new XElement("sentenceItems", p.SentenceItems.Select(MakeEndInsertItemEl))))),
                     _words.Values.OrderBy(w => w.Text, StringComparer.Ordinal).Select(MakeEntry)));
-                string tmp = StorePath + ".tmp";
                 doc.Save(tmp);
                 if (File.Exists(StorePath)) File.Replace(tmp, StorePath, null);
                 else File.Move(tmp, StorePath);
@@ -171,7 +171,7 @@ namespace RallaDor
             catch (Exception ex)
             {
                 // 保存できなかったときは一時ファイルを残さず、そのことを知らせる
-                try { File.Delete(StorePath + ".tmp"); } catch (Exception) { }
+                try { File.Delete(tmp); } catch (Exception) { }
                 System.Windows.Forms.MessageBox.Show("単語データを保存できませんでした。\n\n" + ex.Message, "RallaDor",
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
             }
