@@ -216,7 +216,7 @@ namespace RallaDor
                 // Integer division by 120 drops partial notches, so a single delta below 120 from
                 // a high-resolution wheel scrolls nothing. With one notch toward the user (delta
                 // -120) and 3 lines, the value moves +60 pixels, which scrolls down.
-                int scrollDelta = -(int)(wheelDelta / 120) * lines * 20;
+                int scrollDelta = -(wheelDelta / 120) * lines * 20;
 
                 int minV = _panel.VerticalScroll.Minimum;
                 int maxV = _panel.VerticalScroll.Maximum;

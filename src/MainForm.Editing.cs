@@ -254,7 +254,7 @@ namespace RallaDor
         {
             // With no file loaded, the output goes to the desktop under a fixed base name.
             string dir  = string.IsNullOrEmpty(_currentFilePath) ? Environment.GetFolderPath(Environment.SpecialFolder.Desktop) : Path.GetDirectoryName(_currentFilePath);
-            string base2 = string.IsNullOrEmpty(_currentFilePath) ? "RallaDor" : Path.GetFileNameWithoutExtension(_currentFilePath);
+            string baseName = string.IsNullOrEmpty(_currentFilePath) ? "RallaDor" : Path.GetFileNameWithoutExtension(_currentFilePath);
 
             string saveDir;
             switch (AppSettings.SaveDest)
@@ -280,14 +280,14 @@ namespace RallaDor
             switch (AppSettings.SaveName)
             {
                 case SaveNameMode.AppendSuffix:
-                    name = base2 + (string.IsNullOrWhiteSpace(AppSettings.FileSuffix) ? "_serif" : AppSettings.FileSuffix);
+                    name = baseName + (string.IsNullOrWhiteSpace(AppSettings.FileSuffix) ? "_serif" : AppSettings.FileSuffix);
                     break;
                 case SaveNameMode.Timestamp:
                     // The name is built from the current second, so two saves within the same
                     // second give the same path.
-                    name = base2 + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                    name = baseName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
                     break;
-                default: name = base2; break;
+                default: name = baseName; break;
             }
             string ext;
             switch (AppSettings.SaveFormat)
@@ -618,17 +618,17 @@ namespace RallaDor
         }
 
         // 設定で割り当てたプラスキーなら、対応する動作を実行して true。
-        private bool TryRunPlusShortcut(Keys g)
+        private bool TryRunPlusShortcut(Keys keys)
         {
             // A combination made only of modifier keys never matches a shortcut.
-            if ((g & Keys.KeyCode) == Keys.None) return false;
+            if ((keys & Keys.KeyCode) == Keys.None) return false;
             Keys kBubble, kStamp, kMat, kTag;
             // The settings are parsed again on every key press, so changed plus keys apply at
             // once. A setting that fails to parse never matches.
-            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddBubble, out kBubble) && g == kBubble) { AddBubble(); return true; }
-            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddStamp,  out kStamp)  && g == kStamp)  { AddStamp();  return true; }
-            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddMaterial, out kMat)  && g == kMat)    { PasteMaterial(_materialList.SelectedPath); return true; }
-            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddTag, out kTag)       && g == kTag)    { PasteFromTag(); return true; }
+            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddBubble, out kBubble) && keys == kBubble) { AddBubble(); return true; }
+            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddStamp,  out kStamp)  && keys == kStamp)  { AddStamp();  return true; }
+            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddMaterial, out kMat)  && keys == kMat)    { PasteMaterial(_materialList.SelectedPath); return true; }
+            if (ShortcutKeys.TryParse(AppSettings.ShortcutAddTag, out kTag)       && keys == kTag)    { PasteFromTag(); return true; }
             return false;
         }
 

@@ -10,7 +10,7 @@ namespace RallaDor
     public partial class MainForm : Form
     {
         // ================================================================
-        // パネルのイベント配線（WireUpEvents の本体）
+        // パネルのイベント配線
         // ================================================================
         private void WirePanelSync()
         {

@@ -353,10 +353,10 @@ namespace RallaDor
             // These settings override the Margin values given in both initializers above. Left and
             // Right anchoring lets each combo box stretch across its 50 percent column, so the
             // Width values only act before layout.
-            foreach (Control rw in new Control[] { _cmbMaterialTag, _cmbMaterialTagApply })
+            foreach (Control cmb in new Control[] { _cmbMaterialTag, _cmbMaterialTagApply })
             {
-                rw.Margin = new Padding(0, 0, 6, 0);
-                rw.Anchor = AnchorStyles.Left | AnchorStyles.Right;
+                cmb.Margin = new Padding(0, 0, 6, 0);
+                cmb.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             }
             _btnMaterialTagAdd = MakeMaterialBtn("付ける", false);
             _btnMaterialTagRemove = MakeMaterialBtn("外す", false);

@@ -9,7 +9,6 @@ namespace RallaDor
 {
     public partial class MainForm : Form
     {
-        // ---------- CanvasEvents ----------
         private void Canvas_ContextMenuRequested(object sender, MouseEventArgs e)
         {
             if (!_canvas.HasImage) return;
@@ -76,14 +75,12 @@ namespace RallaDor
             menu.Items.Add(item);
         }
 
-        // ---------- ShortcutHelp ----------
         private void ShowShortcutHelp()
         {
             using (ShortcutHelpForm dlg = new ShortcutHelpForm(this))
                 dlg.ShowDialog(this);
         }
 
-        // ---------- ConfirmDialogs ----------
         private void ConfirmClearAll()
         {
             if (_canvas.Bubbles.Count == 0) return;
@@ -92,7 +89,6 @@ namespace RallaDor
                 _canvas.ClearAll();
         }
 
-        // ---------- MaterialController ----------
         private void OpenMaterialImport()
         {
             using (MaterialImportForm dlg = new MaterialImportForm(this))
@@ -322,8 +318,8 @@ namespace RallaDor
             }
 
             string text = items.Count == 1
-                ? string.Format("「{0}」を{1}へ移動しますか？", Path.GetFileName(items[0]), "_ゴミ箱")
-                : string.Format("選んでいる素材 {0}個を{1}へ移動しますか？", items.Count, "_ゴミ箱");
+                ? string.Format("「{0}」を{1}へ移動しますか？", Path.GetFileName(items[0]), MaterialTrash.FolderName)
+                : string.Format("選んでいる素材 {0}個を{1}へ移動しますか？", items.Count, MaterialTrash.FolderName);
             // The default button is No, so pressing Enter does not trash files.
             if (MessageBox.Show(this, text, "素材の削除", MessageBoxButtons.YesNo, MessageBoxIcon.Question,
                     MessageBoxDefaultButton.Button2) != System.Windows.Forms.DialogResult.Yes) return;
@@ -352,7 +348,7 @@ namespace RallaDor
             MaterialTrash.OfferSequenceCleanup(this, items, _tags, null);
             RefreshMaterialList();
             SyncMaterialRenameBox();
-            string message = string.Format("{0}個を{1}へ移動しました", moved, "_ゴミ箱");
+            string message = string.Format("{0}個を{1}へ移動しました", moved, MaterialTrash.FolderName);
             if (failed > 0)
             {
                 message += string.Format("（{0}個は失敗しました）", failed);

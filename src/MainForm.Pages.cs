@@ -842,7 +842,7 @@ namespace RallaDor
             if (img.Width <= 0 || img.Height <= 0 || ar <= 0) return;
             // len is the widest width whose height still fits. For example, on a 1000x1400 image
             // with ar 1.5, len = min(1000, 933) = 933, so 50% gives 466x699.
-            double len = Math.Min((double)img.Width, img.Height / ar);
+            double len = Math.Min(img.Width, img.Height / ar);
             w = Math.Max(8, (int)(len * percent / 100.0));
             // The height is derived from the floored width, and each axis has its own 8px floor,
             // so very small sizes may not keep the exact ratio.

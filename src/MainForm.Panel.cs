@@ -9,9 +9,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 namespace RallaDor
 {
-    // ====================================================
-    //  MainForm: UI構築・各処理のpartialクラス
-    // ====================================================
     public partial class MainForm
     {
         // ====================================================
@@ -363,7 +360,7 @@ namespace RallaDor
                             int totalMain = _splitMain.Width - _splitMain.SplitterWidth;
                             // With no saved ratio, the left pane takes 18.2% of the usable width.
                             // For example, 1100 px usable gives 200 px.
-                            double ratioMain = AppSettings.SplitterRatioMain > 0 ? AppSettings.SplitterRatioMain : 0.182;
+                            double ratioMain = AppSettings.SplitterRatioMain > 0 ? AppSettings.SplitterRatioMain : AppSettings.DefaultSplitterRatioMain;
                             int mainDist = (int)Math.Round(totalMain * ratioMain);
                             // Keeps the left pane between 80 px and the width minus 100 px.
                             mainDist = Math.Max(80, Math.Min(mainDist, totalMain - 100));

@@ -205,9 +205,9 @@ namespace RallaDor
             int total = _splitRight.Width - _splitRight.SplitterWidth;
             if (total <= 0) return;
 
-            // 590 is the default unscaled width when none is saved; it is multiplied by the UI
-            // scale, so 590 at 1.5 gives 885 pixels.
-            int basePx = AppSettings.RightPanelWidth > 0 ? AppSettings.RightPanelWidth : 590;
+            // The default unscaled width (590) is used when none is saved; it is multiplied by the
+            // UI scale, so 590 at 1.5 gives 885 pixels.
+            int basePx = AppSettings.RightPanelWidth > 0 ? AppSettings.RightPanelWidth : AppSettings.DefaultRightPanelWidth;
             int width = (int)Math.Round(basePx * _uiScale);
             // The distance is measured from the left, so the right panel keeps its width when the
             // window grows.
@@ -227,20 +227,20 @@ namespace RallaDor
         {
             switch (m.Msg)
             {
-                case 0x0231:   // WM_ENTERSIZEMOVE
+                case WM_ENTERSIZEMOVE:
                     // While the user drags or resizes, DPI changes are not applied one by one; the
                     // flag makes WM_DPICHANGED below skip its rescale until the drop.
                     _inMoveLoop = true;                 // ドラッグ中は自動倍率を抑止
                     break;
 
-                case 0x0232:   // WM_EXITSIZEMOVE
+                case WM_EXITSIZEMOVE:
                     _inMoveLoop = false;                // ドロップ後に反映する
                     // The sync is posted instead of called directly so it runs after the move loop
                     // has fully ended and the window sits on its final monitor.
                     BeginInvoke((Action)SyncScaleToCurrentMonitor);
                     break;
 
-                case 0x02E0:   // WM_DPICHANGED
+                case WM_DPICHANGED:
                     if (!_inMoveLoop)                   // ドラッグ中はドロップ後にまとめて反映する
                     {
                         // The new DPI is taken from the low word of wParam; the cast through short
