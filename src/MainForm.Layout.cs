@@ -50,9 +50,9 @@ namespace RallaDor
             _btnPrev        = MakeToolBtn("◀ 前へ",              Color.FromArgb(50, 40, 0));
             _btnNext        = MakeToolBtn("次へ ▶",              Color.FromArgb(50, 40, 0));
             _btnUndo        = MakeToolBtn("↩ 元に戻す",         Color.FromArgb(50, 40, 0));
-            _btnClearAll    = MakeToolBtn("🗑 全クリア",          Color.FromArgb(140, 40, 40));
-            _btnSave        = MakeToolBtn("💾 保存",             Color.FromArgb(30, 100, 50));
-            _btnSaveState   = MakeToolBtn("編集状態を保存",         Color.FromArgb(50, 40, 0));
+            _btnClearAll    = MakeToolBtn("🗑 全クリア",          ClearBtnColor);
+            _btnSave        = MakeToolBtn("💾 保存",             SaveBtnColor);
+            _btnSaveState   = MakeToolBtn("編集状態を保存",         SaveStateBtnColor);
             _chkAutoSave    = new CheckBox
             {
                 Text = "自動保存",
@@ -336,7 +336,7 @@ namespace RallaDor
             if (_bottomBar == null) return;
             int spacing = (int)(10 * _uiScale);
             int groupGap = (int)(24 * _uiScale);
-            int controlTop = (_bottomBar.ClientSize.Height);
+            int barHeight = _bottomBar.ClientSize.Height;
             int statusTextGap = (int)(8 * _uiScale);
             int x = statusTextGap;
             foreach (var control in BottomBarItems())
@@ -345,7 +345,7 @@ namespace RallaDor
                 // controls close the gap.
                 if (!control.Visible) continue;
                 control.Left = x;
-                control.Top = Math.Max(0, (controlTop - control.Height) / 2);
+                control.Top = Math.Max(0, (barHeight - control.Height) / 2);
                 // Group ends get a wider gap than ordinary neighbours, splitting the bar into
                 // visual groups.
                 x += control.Width + (IsGroupEnd(control) ? groupGap : spacing);
@@ -358,7 +358,7 @@ namespace RallaDor
                 int available = _bottomBar.ClientSize.Width - x - (int)(12 * _uiScale);
                 _lblStatus.Width = Math.Max(0, Math.Min((int)(760 * _uiScale), available));
                 _lblStatus.Left = _bottomBar.ClientSize.Width - (int)(6 * _uiScale) - _lblStatus.Width;
-                _lblStatus.Top = Math.Max(0, (controlTop - _lblStatus.Height) / 2);
+                _lblStatus.Top = Math.Max(0, (barHeight - _lblStatus.Height) / 2);
                 UpdateStatusTooltip();
             }
         }

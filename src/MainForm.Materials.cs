@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 
@@ -586,7 +587,7 @@ namespace RallaDor
             switch (idx)
             {
                 case 1: return name.IndexOf('゛') >= 0;
-                case 2: return !System.Linq.Enumerable.Any(name, IsKanaOrKanji);
+                case 2: return !name.Any(IsKanaOrKanji);
                 case 3: return name.Contains("（白）") || name.Contains("（黒）");
                 case 4: return HeadIsIn(name, "あいうえおアイウエオぁぃぅぇぉ");                 // あ行
                 case 5: return HeadIsIn(name, "はひふへほハヒフヘホばびぶべぼぱぴぷぺぽ");        // は行（濁音・半濁音含む）
@@ -712,7 +713,7 @@ namespace RallaDor
                 case TagTarget.SerifCategory:
                     counts = WordStore.AllCategories();
                     order = WordStore.DeclaredCategoryOrder;
-                    head = new KeyValuePair<string, int>("_未設定", WordStore.UncategorizedCount);
+                    head = new KeyValuePair<string, int>(WordStore.UncategorizedName, WordStore.UncategorizedCount);
                     break;
                 default:
                     counts = _tags.AllTags();
@@ -725,19 +726,13 @@ namespace RallaDor
             {
                 case TagSortMode.Count:
                     // Highest count first; ties are ordered by name, ignoring case.
-                    sorted = System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenBy(
-                        System.Linq.Enumerable.OrderByDescending(counts,
-                            delegate(KeyValuePair<string, int> kv) { return kv.Value; }),
-                        delegate(KeyValuePair<string, int> kv) { return kv.Key; },
-                        StringComparer.OrdinalIgnoreCase));
+                    sorted = counts.OrderByDescending(kv => kv.Value)
+                        .ThenBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase).ToList();
                     break;
                 case TagSortMode.Manual:
                     // 手で決めた順（DeclaredOrder）に並べ、並べていないタグは名前順で後ろへ回す。
                     // タグを新しく付けても（集計が変わっても）手で決めた順はそのまま
-                    var byName = System.Linq.Enumerable.ToDictionary(counts,
-                        delegate(KeyValuePair<string, int> kv) { return kv.Key; },
-                        delegate(KeyValuePair<string, int> kv) { return kv.Value; },
-                        StringComparer.OrdinalIgnoreCase);
+                    var byName = counts.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
                     sorted = new List<KeyValuePair<string, int>>();
                     foreach (string n in order)
                     {
@@ -749,10 +744,7 @@ namespace RallaDor
                         byName.Remove(n);
                     }
 
-                    foreach (KeyValuePair<string, int> kv in
-                             System.Linq.Enumerable.OrderBy(byName,
-                                 delegate(KeyValuePair<string, int> kv) { return kv.Key; },
-                                 StringComparer.OrdinalIgnoreCase))
+                    foreach (KeyValuePair<string, int> kv in byName.OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase))
                         sorted.Add(kv);
                     break;
                 default:
@@ -782,10 +774,8 @@ namespace RallaDor
             // This order is built from the visible list, so only shown names are reordered. For
             // categories, "_未設定" is left out because it is not a real category and always stays
             // pinned at the top.
-            var order = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<TagItem>(_lstTags.Items),
-                    delegate (TagItem t) { return t.Name; }),
-                delegate (string n) { return !isCategory || !string.Equals(n, "_未設定", StringComparison.Ordinal); }));
+            var order = _lstTags.Items.Cast<TagItem>().Select(t => t.Name)
+                .Where(n => !isCategory || !string.Equals(n, WordStore.UncategorizedName, StringComparison.Ordinal)).ToList();
             // The dragged item has to be among the reorderable names; a drag of "_未設定" itself is
             // ignored.
             if (!order.Contains(dragged.Name)) return;
@@ -800,7 +790,7 @@ namespace RallaDor
                 // Dropping onto "_未設定" anchors to the current first real entry, so the item goes
                 // to the front. With an empty list the anchor is null and the item goes to the
                 // end, which is the same position.
-                anchor = isCategory && string.Equals(hovered, "_未設定", StringComparison.Ordinal)
+                anchor = isCategory && string.Equals(hovered, WordStore.UncategorizedName, StringComparison.Ordinal)
                     ? (order.Count > 0 ? order[0] : null)   // 「_未設定」に重ねて離したら先頭へ入る
                     : hovered;
             }
@@ -835,7 +825,7 @@ namespace RallaDor
             if (_tagSortMode != TagSortMode.Manual)
             {
                 _tagSortMode = TagSortMode.Manual;
-                _cmbTagSort.SelectedIndex = 2;
+                _cmbTagSort.SelectedIndex = (int)TagSortMode.Manual;
             }
             else RefreshTagTab();
         }

@@ -47,7 +47,7 @@ namespace RallaDor
                 Shown += (s, e) => { if (WindowState != FormWindowState.Maximized) WindowState = FormWindowState.Maximized; };
 
             _chkAutoSave.Checked = AppSettings.AutoSave;            
-            _trkThumbSize.Value = Clamp(AppSettings.ThumbnailSize, 60, 200);
+            _trkThumbSize.Value = Clamp(AppSettings.ThumbnailSize, _trkThumbSize.Minimum, _trkThumbSize.Maximum);
             _lblThumbSize.Text = _trkThumbSize.Value.ToString();
             _splitMain.Panel1Collapsed = !AppSettings.ShowThumbnailPanel;
             UpdatePreviewButtonState();
