@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;

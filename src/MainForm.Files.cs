@@ -344,19 +344,19 @@ namespace RallaDor
             UpdateButtonStates();
             ShowStatus("準備完了");
 
-            // The radios have already flipped at this point, so true here means folder mode is now
-            // selected. Folder-only controls are shown only in that case.
-            bool fileMode = !IsFileMode;
+            // The radios have already flipped at this point, so IsFileMode gives the mode now
+            // selected. Folder-only controls are shown only in folder mode.
+            bool folderMode = !IsFileMode;
             UpdateOpenButtonForMode();
-            _lblFolderName.Visible = fileMode;
-            _cmbSubFolder.Visible = fileMode;
+            _lblFolderName.Visible = folderMode;
+            _cmbSubFolder.Visible = folderMode;
             // The thumbnail panel is collapsed in file mode. In folder mode it follows the
             // ShowThumbnailPanel setting.
-            _splitMain.Panel1Collapsed = !fileMode || !AppSettings.ShowThumbnailPanel;
+            _splitMain.Panel1Collapsed = !folderMode || !AppSettings.ShowThumbnailPanel;
             UpdatePreviewButtonState();
             PositionToolbarRightButtons();
 
-            if (fileMode)
+            if (folderMode)
             {
                 // フォルダモードに戻ったら直近フォルダを再読み込み
                 UpdateFolderLabel();
@@ -480,13 +480,13 @@ namespace RallaDor
         {
             string smmPath = SmmFile.PathFor(imagePath);
             if (smmPath == null || !File.Exists(smmPath)) return;
-            string srcImagePath, stateJson;
-            if (!SmmFile.Load(smmPath, out srcImagePath, out stateJson))
+            string srcImagePath, stateXml;
+            if (!SmmFile.Load(smmPath, out srcImagePath, out stateXml))
             {
                 ShowError("編集状態を読めませんでした: " + Path.GetFileName(smmPath));
                 return;
             }
-            _canvas.RestoreState(stateJson);
+            _canvas.RestoreState(stateXml);
             _isDirty = false;
             UpdateBubbleList();
             UpdateButtonStates();
@@ -497,8 +497,8 @@ namespace RallaDor
         private void OpenEditState(string smmPath) { OpenEditState(smmPath, false); }
         private void OpenEditState(string smmPath, bool fileMode)
         {
-            string srcImagePath, stateJson;
-            if (!SmmFile.Load(smmPath, out srcImagePath, out stateJson))
+            string srcImagePath, stateXml;
+            if (!SmmFile.Load(smmPath, out srcImagePath, out stateXml))
             {
                 MessageBox.Show(this, "編集状態のファイルを読めませんでした。",
                     "RallaDor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -534,7 +534,7 @@ namespace RallaDor
             // came from somewhere else, so it is never restored twice.
             if (!SamePath(SmmFile.PathFor(imagePath), smmPath))
             {
-                _canvas.RestoreState(stateJson);
+                _canvas.RestoreState(stateXml);
                 _isDirty = false;
                 UpdateBubbleList();
                 UpdateButtonStates();
@@ -625,12 +625,12 @@ namespace RallaDor
             // （保存しないまま次へ進むと注釈が画像に入らない事故をここで防ぐ）
             if (allowAutoSave && _chkAutoSave.Checked && _isDirty && _canvas.HasImage && _canvas.Bubbles.Count > 0)
             {
-                string curPath = _fileList[idx];
+                string targetPath = _fileList[idx];
                 SaveImage();
                 // Saving can rename the file, so the index is looked up again by path. If that
                 // path is no longer in the list, navigation stops here rather than loading the
                 // wrong entry.
-                idx = _fileList.IndexOf(curPath);    // 保存でファイル名が変わる場合がある
+                idx = _fileList.IndexOf(targetPath);    // 保存でファイル名が変わる場合がある
                 if (idx < 0) return;
             }
 

@@ -72,10 +72,10 @@ namespace RallaDor
             }
 
             _thumbPanel.SuspendLayout();
-            var oldC = new Control[_thumbPanel.Controls.Count];
-            _thumbPanel.Controls.CopyTo(oldC, 0);
+            var old = new Control[_thumbPanel.Controls.Count];
+            _thumbPanel.Controls.CopyTo(old, 0);
             _thumbPanel.Controls.Clear();
-            foreach (var c in oldC)
+            foreach (var c in old)
             {
                 // The overlay may sit among the panel's children. It is removed from the
                 // collection but kept alive for reuse.
@@ -204,8 +204,6 @@ namespace RallaDor
             if (cts.IsCancellationRequested) return;
 
             var scaled = ScaleFromCache(cp, size);
-            int capturedIdx = idx;
-            string capturedPath = cp;
             // The progress count is taken on the worker and captured as d, so each callback shows
             // the number it finished with, even if callbacks run in a different order.
             int d = Interlocked.Increment(ref done);
@@ -218,13 +216,13 @@ namespace RallaDor
                     if (_thumbGeneration != generation) { scaled?.Dispose(); return; }
                     if (cts.IsCancellationRequested) { scaled?.Dispose(); return; }
 
-                    var pb = CreateThumbBox(capturedIdx, capturedPath, size, scaled);
+                    var pb = CreateThumbBox(idx, cp, size, scaled);
                     _thumbPanel.Controls.Add(pb);
                     _thumbOverlay?.BringToFront();
 
                     ShowStatus($"プレビュー読み込み中... {d}/{total}");
                     UpdateThumbOverlay($"読み込み中... {d}/{total}");
-                    if (capturedIdx == _currentFileIdx) HighlightThumbnail(_currentFileIdx);
+                    if (idx == _currentFileIdx) HighlightThumbnail(_currentFileIdx);
                 }));
             }
             catch (Exception) { scaled?.Dispose(); }

@@ -284,12 +284,11 @@ namespace RallaDor {
         BackColor = Color.FromArgb(58, 44, 0),
         Margin = new Padding(0)
       };
-      var hdRow = _rowHandDrawn;
       // The caption and value columns size to their content, and the middle Percent column gives
       // the rest of the width to the track.
-      hdRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-      hdRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-      hdRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+      _rowHandDrawn.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+      _rowHandDrawn.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      _rowHandDrawn.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
       _lblHandDrawnCaption.Margin = new Padding(0, 6, 6, 0);
       _lblHandDrawnCaption.Anchor = AnchorStyles.Left;
       _trkHandDrawn.Margin = new Padding(0, 0, 6, 0);
@@ -299,10 +298,10 @@ namespace RallaDor {
       _lblHandDrawnVal.MinimumSize = new Size(40, 0);
       _lblHandDrawnVal.Margin = new Padding(0, 6, 0, 0);
       _lblHandDrawnVal.Anchor = AnchorStyles.Left;
-      hdRow.Controls.Add(_lblHandDrawnCaption, 0, 0);
-      hdRow.Controls.Add(_trkHandDrawn, 1, 0);
-      hdRow.Controls.Add(_lblHandDrawnVal, 2, 0);
-      AddRow(row, hdRow, true);
+      _rowHandDrawn.Controls.Add(_lblHandDrawnCaption, 0, 0);
+      _rowHandDrawn.Controls.Add(_trkHandDrawn, 1, 0);
+      _rowHandDrawn.Controls.Add(_lblHandDrawnVal, 2, 0);
+      AddRow(row, _rowHandDrawn, true);
 
       // ---- ギザギザ型の深さ ----
       _pnlSpikeDepth = MakeSection("ギザの深さ", out row);
