@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Xml;
+using System.Globalization;
+using System.Xml.Linq;
 
 namespace RallaDor
 {
@@ -116,50 +117,50 @@ namespace RallaDor
         /// Only style settings are written. Type, Text, position, size, TailTip, material and stamp
         /// fields are left out, so a template never carries a placement or any text.
         /// </summary>
-        public static IEnumerable<System.Xml.Linq.XElement> Write(BubbleData b)
+        public static IEnumerable<XElement> Write(BubbleData b)
         {
             return new[]
             {
-                new System.Xml.Linq.XElement("Shape", b.Shape),
-                new System.Xml.Linq.XElement("TailEnabled", b.TailEnabled),
-                new System.Xml.Linq.XElement("TailWidth", b.TailWidth),
-                new System.Xml.Linq.XElement("TailType", b.TailType),
-                new System.Xml.Linq.XElement("FillColor", Hex(b.FillColor)),
-                new System.Xml.Linq.XElement("FillOpacity", b.FillOpacity),
-                new System.Xml.Linq.XElement("StrokeColor", Hex(b.StrokeColor)),
-                new System.Xml.Linq.XElement("StrokeWidth", b.StrokeWidth),
-                new System.Xml.Linq.XElement("StrokeOutlineEnabled", b.StrokeOutlineEnabled),
-                new System.Xml.Linq.XElement("StrokeOutlineColor", Hex(b.StrokeOutlineColor)),
-                new System.Xml.Linq.XElement("StrokeOutlineWidth", b.StrokeOutlineWidth),
-                new System.Xml.Linq.XElement("Rotation", b.Rotation),
-                new System.Xml.Linq.XElement("HandDrawn", b.HandDrawn),
-                new System.Xml.Linq.XElement("HandDrawnAmount", b.HandDrawnAmount),
-                new System.Xml.Linq.XElement("SpikeDepth", b.SpikeDepth),
-                new System.Xml.Linq.XElement("BurstAngular", b.BurstAngular),
-                new System.Xml.Linq.XElement("BurstSpikeLen", b.BurstSpikeLen),
-                new System.Xml.Linq.XElement("BurstSpikeCount", b.BurstSpikeCount),
-                new System.Xml.Linq.XElement("BurstSymmetric", b.BurstSymmetric),
-                new System.Xml.Linq.XElement("BurstCornerCusp", b.BurstCornerCusp),
-                new System.Xml.Linq.XElement("FontFamily", b.FontFamily),
-                new System.Xml.Linq.XElement("TextDirection", b.TextDirection),
-                new System.Xml.Linq.XElement("VerticalAlign", b.VerticalAlign),
-                new System.Xml.Linq.XElement("HorizontalAlign", b.HorizontalAlign),
-                new System.Xml.Linq.XElement("CenterText", b.CenterText),
-                new System.Xml.Linq.XElement("AutoFitText", b.AutoFitText),
-                new System.Xml.Linq.XElement("FontSize", b.FontSize),
-                new System.Xml.Linq.XElement("TextColor", Hex(b.TextColor)),
-                new System.Xml.Linq.XElement("OutlineColor", Hex(b.OutlineColor)),
-                new System.Xml.Linq.XElement("OutlineWidth", b.OutlineWidth),
-                new System.Xml.Linq.XElement("OutlineEnabled", b.OutlineEnabled),
-                new System.Xml.Linq.XElement("CharSpacingV", b.CharSpacingV.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-                new System.Xml.Linq.XElement("CharSpacingH", b.CharSpacingH.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-                new System.Xml.Linq.XElement("LineSpacingV", b.LineSpacingV.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-                new System.Xml.Linq.XElement("PadX", b.PadX.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-                new System.Xml.Linq.XElement("PadY", b.PadY.ToString(System.Globalization.CultureInfo.InvariantCulture)),
+                new XElement("Shape", b.Shape),
+                new XElement("TailEnabled", b.TailEnabled),
+                new XElement("TailWidth", b.TailWidth),
+                new XElement("TailType", b.TailType),
+                new XElement("FillColor", Hex(b.FillColor)),
+                new XElement("FillOpacity", b.FillOpacity),
+                new XElement("StrokeColor", Hex(b.StrokeColor)),
+                new XElement("StrokeWidth", b.StrokeWidth),
+                new XElement("StrokeOutlineEnabled", b.StrokeOutlineEnabled),
+                new XElement("StrokeOutlineColor", Hex(b.StrokeOutlineColor)),
+                new XElement("StrokeOutlineWidth", b.StrokeOutlineWidth),
+                new XElement("Rotation", b.Rotation),
+                new XElement("HandDrawn", b.HandDrawn),
+                new XElement("HandDrawnAmount", b.HandDrawnAmount),
+                new XElement("SpikeDepth", b.SpikeDepth),
+                new XElement("BurstAngular", b.BurstAngular),
+                new XElement("BurstSpikeLen", b.BurstSpikeLen),
+                new XElement("BurstSpikeCount", b.BurstSpikeCount),
+                new XElement("BurstSymmetric", b.BurstSymmetric),
+                new XElement("BurstCornerCusp", b.BurstCornerCusp),
+                new XElement("FontFamily", b.FontFamily),
+                new XElement("TextDirection", b.TextDirection),
+                new XElement("VerticalAlign", b.VerticalAlign),
+                new XElement("HorizontalAlign", b.HorizontalAlign),
+                new XElement("CenterText", b.CenterText),
+                new XElement("AutoFitText", b.AutoFitText),
+                new XElement("FontSize", b.FontSize),
+                new XElement("TextColor", Hex(b.TextColor)),
+                new XElement("OutlineColor", Hex(b.OutlineColor)),
+                new XElement("OutlineWidth", b.OutlineWidth),
+                new XElement("OutlineEnabled", b.OutlineEnabled),
+                new XElement("CharSpacingV", b.CharSpacingV.ToString(CultureInfo.InvariantCulture)),
+                new XElement("CharSpacingH", b.CharSpacingH.ToString(CultureInfo.InvariantCulture)),
+                new XElement("LineSpacingV", b.LineSpacingV.ToString(CultureInfo.InvariantCulture)),
+                new XElement("PadX", b.PadX.ToString(CultureInfo.InvariantCulture)),
+                new XElement("PadY", b.PadY.ToString(CultureInfo.InvariantCulture)),
             };
         }
 
-        public static BubbleData Read(System.Xml.Linq.XElement el)
+        public static BubbleData Read(XElement el)
         {
             // A fresh instance is used only to supply the default for each missing element.
             var b = new BubbleData();
@@ -197,30 +198,30 @@ namespace RallaDor
         /// <summary>
         /// An empty element counts as missing, so its default is used.
         /// </summary>
-        private static string Str(System.Xml.Linq.XElement el, string name, string def) { var v = (string)el.Element(name); return string.IsNullOrEmpty(v) ? def : v; }
+        private static string Str(XElement el, string name, string def) { var v = (string)el.Element(name); return string.IsNullOrEmpty(v) ? def : v; }
         /// <summary>
         /// A present but non-numeric value makes the cast throw a FormatException. It does not fall
         /// back to the default.
         /// </summary>
-        private static int Int(System.Xml.Linq.XElement el, string name, int def) { return (int?)el.Element(name) ?? def; }
+        private static int Int(XElement el, string name, int def) { return (int?)el.Element(name) ?? def; }
         /// <summary>
         /// The same applies here: only XML booleans such as "true", "false", "1" or "0" are
         /// accepted, and anything else throws.
         /// </summary>
-        private static bool Bool(System.Xml.Linq.XElement el, string name, bool def) { return (bool?)el.Element(name) ?? def; }
+        private static bool Bool(XElement el, string name, bool def) { return (bool?)el.Element(name) ?? def; }
         /// <summary>
         /// 小数は InvariantCulture で読む。解析できなければdefaultを使う。
         /// </summary>
-        private static float Flt(System.Xml.Linq.XElement el, string name, float def)
+        private static float Flt(XElement el, string name, float def)
         {
             float v;
             // Using InvariantCulture means "1.4" reads the same under a locale that uses a comma
             // as the decimal mark.
-            return float.TryParse((string)el.Element(name), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : def;
+            return float.TryParse((string)el.Element(name), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : def;
         }
 
         /// <summary>"#RRGGBB" 形式の色を読む。読めなければdefaultを使う。</summary>
-        private static Color Col(System.Xml.Linq.XElement el, string name, Color def)
+        private static Color Col(XElement el, string name, Color def)
         {
             var v = (string)el.Element(name);
             if (string.IsNullOrEmpty(v)) return def;

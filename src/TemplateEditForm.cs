@@ -10,13 +10,13 @@ namespace RallaDor
     {
         private readonly ListBox _list;
 
-        /// <summary>備考：編集を終えた後の選択状態（直前に見ていたテンプレート名）。</summary>
+        /// <summary>編集を終えた後の選択状態（直前に見ていたテンプレート名）。</summary>
         public string SelectedName
         {
             get { return _list.SelectedItem as string; }
         }
 
-        /// <summary>備考：選択されていた名前を渡して開く。終了後の選択名を返す。</summary>
+        /// <summary>選択されていた名前を渡して開く。終了後の選択名を返す。</summary>
         public static string Edit(IWin32Window owner, string selectName)
         {
             // The form is disposed by the using block only after SelectedName is read, so the list

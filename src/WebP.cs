@@ -60,23 +60,19 @@ namespace RallaDor
                 // In memory, 32bpp ARGB is laid out as B, G, R, A per pixel, which is the order
                 // WebPDecodeBGRAInto writes.
                 bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                // This is the total buffer size in bytes, not a row stride. For example, a stride
-                // of 1600 and a height of 900 gives 1,440,000.
-                int stride = bd.Stride * h;
+                // This is the total buffer size in bytes. For example, a stride of 1600 and a height
+                // of 900 gives 1,440,000.
+                int bufferSize = bd.Stride * h;
                 IntPtr res;
                 if (Environment.Is64BitProcess)
-                    res = WebPDecodeBGRAInto64(hGc.AddrOfPinnedObject(), (UIntPtr)rawWebP.Length, bd.Scan0, (UIntPtr)stride, bd.Stride);
+                    res = WebPDecodeBGRAInto64(hGc.AddrOfPinnedObject(), (UIntPtr)rawWebP.Length, bd.Scan0, (UIntPtr)bufferSize, bd.Stride);
                 else
-                    res = WebPDecodeBGRAInto32(hGc.AddrOfPinnedObject(), (UIntPtr)rawWebP.Length, bd.Scan0, (UIntPtr)stride, bd.Stride);
+                    res = WebPDecodeBGRAInto32(hGc.AddrOfPinnedObject(), (UIntPtr)rawWebP.Length, bd.Scan0, (UIntPtr)bufferSize, bd.Stride);
                 if (res == IntPtr.Zero) throw new Exception("WebP decode failed.");
                 // Clearing bd stops the catch block from unlocking a second time if anything
                 // throws afterwards.
                 bmp.UnlockBits(bd); bd = null;
-                var result = bmp;
-                // The local is cleared so the bitmap being returned can never be disposed by the
-                // catch block.
-                bmp = null;
-                return result;
+                return bmp;
             }
             catch
             {
