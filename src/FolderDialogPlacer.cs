@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace RallaDor
 {
-    /// <summary>備考：フォルダ選択ダイアログを、owner のモニターの作業領域に収まるよう置く。
+    /// <summary>フォルダ選択ダイアログを、owner のモニターの作業領域に収まるよう置く。
     /// 大きさは、最後に使われたものを覚えておいて次に使う。</summary>
     public static class FolderDialogPlacer
     {
@@ -41,7 +41,7 @@ namespace RallaDor
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr after,
             int x, int y, int cx, int cy, uint flags);
 
-        /// <summary>備考：フォルダ選択ダイアログを開き、現れしだい位置と大きさを入れる。
+        /// <summary>フォルダ選択ダイアログを開き、現れしだい位置と大きさを入れる。
         /// 閉じたとき大きさが変わっていれば、それを覚える。</summary>
         public static DialogResult ShowDialog(FolderBrowserDialog dlg, Form owner)
         {
@@ -98,7 +98,7 @@ namespace RallaDor
             }
         }
 
-        /// <summary>備考：自スレッドのウィンドウのうち、表示中の #32770 を列挙する。</summary>
+        /// <summary>自スレッドのウィンドウのうち、表示中の #32770 を列挙する。</summary>
         private static List<IntPtr> FindDialogs()
         {
             var list = new List<IntPtr>();
@@ -117,7 +117,7 @@ namespace RallaDor
             return list;
         }
 
-        /// <summary>備考：覚えた大きさがあればそれを使い、owner が乗っているモニターの
+        /// <summary>覚えた大きさがあればそれを使い、owner が乗っているモニターの
         /// 作業領域に収まるよう置いて、置いた矩形を返す。</summary>
         private static Rectangle Place(IntPtr h, Form owner)
         {
@@ -157,7 +157,7 @@ namespace RallaDor
             return new Rectangle(left, top, width, height);
         }
 
-        /// <summary>備考：大きさを記録する。このDPIで測った大きさを96DPI相当に戻して覚える。</summary>
+        /// <summary>大きさを記録する。このDPIで測った大きさを96DPI相当に戻して覚える。</summary>
         private static void SaveSize(Rectangle rect)
         {
             // An empty or invalid rectangle is ignored so no zero size is stored; Place treats
@@ -169,7 +169,7 @@ namespace RallaDor
             AppSettings.Save();
         }
 
-        /// <summary>備考：その位置のモニターのDPIを、ダイアログ配置用の倍率（1.0 = 96DPI）に直す。
+        /// <summary>その位置のモニターのDPIを、ダイアログ配置用の倍率（1.0 = 96DPI）に直す。
         /// DPIが取れなければ 1.0。</summary>
         private static float ScaleAt(Rectangle work)
         {

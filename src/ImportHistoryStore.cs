@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
@@ -37,9 +38,9 @@ namespace RallaDor
             // entries read so far. The file is not rewritten until something is marked.
             try
             {
-                XElement doc = XDocument.Load(file).Root;
-                if (doc == null) return s;
-                foreach (XElement page in doc.Elements("page"))
+                XElement docRoot = XDocument.Load(file).Root;
+                if (docRoot == null) return s;
+                foreach (XElement page in docRoot.Elements("page"))
                 {
                     string hash = (string)page.Attribute("hash");
                     DateTime? visited = (DateTime?)page.Attribute("visited");
@@ -60,7 +61,7 @@ namespace RallaDor
             {
                 var doc = new XDocument(
                     new XElement("importHistory",
-                        System.Linq.Enumerable.Select(_entries, kv =>
+                        _entries.Select(kv =>
                             new XElement("page",
                                 new XAttribute("hash", kv.Key),
                                 new XAttribute("visited", kv.Value.ToUniversalTime())))));

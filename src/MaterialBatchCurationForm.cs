@@ -38,7 +38,7 @@ namespace RallaDor
         private readonly Label _lblIndex;
         private readonly Label _lblHint;
         /// <summary>現在の名前を表示する読み取り専用のテキストボックス。</summary>
-        private readonly TextBox _lblName;
+        private readonly TextBox _txtName;
         private readonly TextBox _txtRename;
         private readonly Button _btnApply;
         private readonly Button _btnClose;
@@ -111,8 +111,8 @@ namespace RallaDor
 
             // 名前の表示欄・入力欄とボタン。左の列はラベルの幅、中央の列はボタンの幅にそろえる。
             // 2つのテキストボックスは EM_SETMARGINS で左に同じ余白を取る。
-            Label l1 = new Label { Dock = DockStyle.Fill, ForeColor = Accent, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), Text = "現在の名前" };
-            _lblName = new TextBox
+            Label lblName = new Label { Dock = DockStyle.Fill, ForeColor = Accent, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), Text = "現在の名前" };
+            _txtName = new TextBox
             {
                 Dock = DockStyle.Fill,
                 BackColor = BackDark,
@@ -124,8 +124,8 @@ namespace RallaDor
             // EM_SETMARGINS acts on the native window, so the margin is set once the handle
             // exists; it would be lost if applied earlier or on a recreated handle not hooked
             // here.
-            _lblName.HandleCreated += (s, e) => SetLeftTextMargin(_lblName, 6);
-            Label l2 = new Label { Dock = DockStyle.Fill, ForeColor = Accent, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), Text = "新しい名前" };
+            _txtName.HandleCreated += (s, e) => SetLeftTextMargin(_txtName, 6);
+            Label lblRename = new Label { Dock = DockStyle.Fill, ForeColor = Accent, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), Text = "新しい名前" };
             _txtRename = new TextBox
             {
                 Dock = DockStyle.Fill,
@@ -146,8 +146,8 @@ namespace RallaDor
             _btnRevert = MakeButton("元に戻す", false);
             _btnRevert.Dock = DockStyle.Fill;
             _btnRevert.Click += (s, e) => RevertRenameToCurrentName();
-            int l1w = Math.Max(TextRenderer.MeasureText("現在の名前", Font).Width, TextRenderer.MeasureText("新しい名前", Font).Width) + 16;
-            int labelW = Math.Max(_btnRevert.GetPreferredSize(Size.Empty).Width, _btnOcr.GetPreferredSize(Size.Empty).Width);
+            int labelColumnWidth = Math.Max(TextRenderer.MeasureText("現在の名前", Font).Width, TextRenderer.MeasureText("新しい名前", Font).Width) + 16;
+            int buttonColumnWidth = Math.Max(_btnRevert.GetPreferredSize(Size.Empty).Width, _btnOcr.GetPreferredSize(Size.Empty).Width);
             TableLayoutPanel grid = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
@@ -157,17 +157,17 @@ namespace RallaDor
                 RowCount = 2,
                 BackColor = BackDark
             };
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, l1w));
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, labelW));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, labelColumnWidth));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, buttonColumnWidth));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             grid.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             // 1行目: ラベル / 元に戻すボタン / 現在の名前
-            grid.Controls.Add(l1, 0, 0);
+            grid.Controls.Add(lblName, 0, 0);
             grid.Controls.Add(_btnRevert, 1, 0);
-            grid.Controls.Add(_lblName, 2, 0);
+            grid.Controls.Add(_txtName, 2, 0);
             // 2行目: 新しい名前 / OCRボタン / 入力欄
-            grid.Controls.Add(l2, 0, 1);
+            grid.Controls.Add(lblRename, 0, 1);
             grid.Controls.Add(_btnOcr, 1, 1);
             grid.Controls.Add(_txtRename, 2, 1);
 
@@ -276,8 +276,8 @@ namespace RallaDor
             // unconfirmed until Enter.
             _renameBaseline = _txtRename.Text;  // 行を切り替えた直後＝その行の保存済みの値として扱う（Enter 未押下の誤検知を防ぐ）
 
-            _lblName.Text = p == null ? "(素材がありません)" : stem;
-            _lblName.ForeColor = delPending ? DeleteFore : (hasPlan ? RenameFore : Fore);
+            _txtName.Text = p == null ? "(素材がありません)" : stem;
+            _txtName.ForeColor = delPending ? DeleteFore : (hasPlan ? RenameFore : Fore);
 
             UpdateSummary();
 
@@ -584,13 +584,13 @@ namespace RallaDor
             if (choice == DestructiveChoice.BackupAndRun)
             {
                 string backupFolder;
-                string scanError;
+                string error;
                 // When the backup fails, nothing has been deleted or renamed yet, so returning
                 // false leaves the disk and the pending plan unchanged.
-                if (!DataBackup.Run(out backupFolder, out scanError))
+                if (!DataBackup.Run(out backupFolder, out error))
                 {
                     MessageBox.Show(this,
-                        "バックアップできませんでした。処理を中止します。\n\n" + scanError,
+                        "バックアップできませんでした。処理を中止します。\n\n" + error,
                         "バックアップ",
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);
@@ -609,7 +609,7 @@ namespace RallaDor
             int delFail = 0;
             int renOk = 0;
             int renFail = 0;
-            string mBase = AppSettings.MaterialFolder ?? "";
+            string materialRoot = AppSettings.MaterialFolder ?? "";
             // Iterating over ToList() copies works on a snapshot of the pending sets, so nothing
             // the loop body does can change the collection mid-enumeration.
             foreach (string p in _pendingDelete.ToList())
@@ -619,7 +619,7 @@ namespace RallaDor
                     // Deletions run before renames, so a rename whose target is a file being
                     // deleted in the same batch finds that name free; NameCollides relies on this
                     // by ignoring existing files that are pending deletion.
-                    MaterialTrash.Move(mBase, p);
+                    MaterialTrash.Move(materialRoot, p);
                     delOk++;
                 }
                 catch (Exception)
@@ -689,14 +689,14 @@ namespace RallaDor
             // Trailing separators are trimmed from both sides so "base\" and "base" compare equal;
             // the prefix check adds one separator so a sibling like "base2" is not treated as
             // inside "base".
-            string mBase = (AppSettings.MaterialFolder ?? "").TrimEnd(Path.DirectorySeparatorChar);
-            if (mBase.Length > 0 && string.Equals(dir.TrimEnd(Path.DirectorySeparatorChar), mBase, StringComparison.OrdinalIgnoreCase))
+            string materialRoot = (AppSettings.MaterialFolder ?? "").TrimEnd(Path.DirectorySeparatorChar);
+            if (materialRoot.Length > 0 && string.Equals(dir.TrimEnd(Path.DirectorySeparatorChar), materialRoot, StringComparison.OrdinalIgnoreCase))
             {
                 return "(基準)";
             }
-            if (mBase.Length > 0 && dir.StartsWith(mBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (materialRoot.Length > 0 && dir.StartsWith(materialRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
-                return dir.Substring(mBase.Length + 1);  // 素材フォルダからの相対表示
+                return dir.Substring(materialRoot.Length + 1);  // 素材フォルダからの相対表示
             }
             return dir;
         }
@@ -749,18 +749,18 @@ namespace RallaDor
         public static void ShowNextToOwner(MaterialBatchCurationForm dlg, Form owner)
         {
             UiScaler.ApplyCurrent(dlg);
-            Rectangle wb = owner.Bounds;
+            Rectangle ownerBounds = owner.Bounds;
             int logicalPanelW = Math.Max(200, (int)(240f * UiScaler.CurrentScale));  // 右側に残す幅（表示倍率に合わせる）
             // With a 1000-pixel-wide owner at scale 1, 240 is left, giving a width of 760; the
             // minimum 480 is then capped at the owner width minus 20.
-            int w = Math.Max(480, wb.Width - logicalPanelW);   // 親フォームの横幅から残す幅を引いた残りを使う
-            w = Math.Min(w, wb.Width - 20);
-            int h = Math.Max(420, (int)(wb.Height * 0.85));
-            h = Math.Min(h, wb.Height - 20);
+            int w = Math.Max(480, ownerBounds.Width - logicalPanelW);   // 親フォームの横幅から残す幅を引いた残りを使う
+            w = Math.Min(w, ownerBounds.Width - 20);
+            int h = Math.Max(420, (int)(ownerBounds.Height * 0.85));
+            h = Math.Min(h, ownerBounds.Height - 20);
             dlg.Size = new Size(w, h);
             // Only the vertical offset is centred; the dialog is pinned 20 pixels in from the
             // owner's left edge, leaving the reserved width on the right.
-            dlg.Location = new Point(wb.Left + 20, wb.Top + Math.Max(0, (wb.Height - h) / 2));
+            dlg.Location = new Point(ownerBounds.Left + 20, ownerBounds.Top + Math.Max(0, (ownerBounds.Height - h) / 2));
             dlg.ShowDialog(owner);
         }
 

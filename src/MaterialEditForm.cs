@@ -93,7 +93,7 @@ namespace RallaDor
                     ? "囲った範囲（色の付いた部分）を切り出します。\n元の画像は「_ゴミ箱」フォルダへ移動します。\n\nよろしいですか？"
                     : string.Format("囲った {0} 個の範囲を、それぞれ別のファイルに切り出します。\n" +
                                     "元の画像は「{1}」フォルダへ移動します。\n\nよろしいですか？",
-                                    crops.Count, "_ゴミ箱");
+                                    crops.Count, MaterialTrash.FolderName);
                 if (MessageBox.Show(this, confirm, "素材の編集",
                         MessageBoxButtons.OKCancel, MessageBoxIcon.Question,
                         MessageBoxDefaultButton.Button2) != DialogResult.OK)

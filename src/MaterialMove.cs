@@ -230,8 +230,7 @@ namespace RallaDor
                     int depth = rel.Count(c => c == Path.DirectorySeparatorChar || c == Path.AltDirectorySeparatorChar);
                     // Indentation is one full-width space per separator in the relative path: "a"
                     // gets none, "a\b" gets one.
-                    var item = Make(new string('　', depth) + Path.GetFileName(dir), rel, dir, direct, all);
-                    list.Add(item);
+                    list.Add(Make(new string('　', depth) + Path.GetFileName(dir), rel, dir, direct, all));
                 }
             }
             catch (UnauthorizedAccessException) { }

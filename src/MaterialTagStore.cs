@@ -29,7 +29,7 @@ namespace RallaDor
         {
             MaterialTagStore r = new MaterialTagStore(); r._root = root ?? "";
             if (string.IsNullOrEmpty(r._root)) return r;
-            string path = System.IO.Path.Combine(r._root, FileName);
+            string path = Path.Combine(r._root, FileName);
             if (!File.Exists(path)) return r;
             try
             {
@@ -74,7 +74,7 @@ namespace RallaDor
                     _tags.Keys.Where(k => _tags[k].Count > 0).Concat(_used.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
                         .OrderBy(k => k, StringComparer.OrdinalIgnoreCase)
                         .Select(k => MakeEntry(k))));
-                doc.Save(System.IO.Path.Combine(_root, FileName));
+                doc.Save(Path.Combine(_root, FileName));
                 _dirty = false;
             }
             catch (Exception) { /* 保存失敗は致命的でないので無視 */ }
@@ -95,18 +95,18 @@ namespace RallaDor
         {
             // Keys are always stored with the platform separator and no leading separator, so
             // "/x/a.png" and "x\a.png" give the same key.
-            return rel.Replace('/', System.IO.Path.DirectorySeparatorChar).TrimStart(System.IO.Path.DirectorySeparatorChar);
+            return rel.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
         }
 
         /// <summary>絶対パスをルートからの相対キーに。ルート外なら null（その素材は触らない）。</summary>
         public string ToRelative(string fullPath)
         {
             if (string.IsNullOrEmpty(_root) || string.IsNullOrEmpty(fullPath)) return null;
-            string root = System.IO.Path.GetFullPath(_root).TrimEnd(System.IO.Path.DirectorySeparatorChar);
-            string full = System.IO.Path.GetFullPath(fullPath);
+            string root = Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar);
+            string full = Path.GetFullPath(fullPath);
             // Requires the separator after the root so that a sibling folder such as "root2" is
             // never seen as being inside "root".
-            if (!full.StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
+            if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
             // For example root "C:\assets" and "C:\assets\x\a.png" give the key "x\a.png".
             return Normalize(full.Substring(root.Length));
         }
@@ -161,7 +161,7 @@ namespace RallaDor
         {
             // Trims separators from both ends so that "a\" or "\a" match the same directory key as
             // "a"; null means the root.
-            folderRel = (folderRel ?? "").Trim(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+            folderRel = (folderRel ?? "").Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var count = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (string d in _declared) count[d] = 0;
             foreach (var kv in _tags)
@@ -181,13 +181,13 @@ namespace RallaDor
         {
             // A file at the root has an empty directory, so with an empty folderRel only root
             // files pass unless includeSub is true.
-            string dir = System.IO.Path.GetDirectoryName(relPath) ?? "";
-            dir = dir.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+            string dir = Path.GetDirectoryName(relPath) ?? "";
+            dir = dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             if (string.IsNullOrEmpty(folderRel)) return includeSub || string.IsNullOrEmpty(dir);
             if (string.Equals(dir, folderRel, StringComparison.OrdinalIgnoreCase)) return true;
             // The appended separator keeps "ab" from matching folder "a" when subfolders are
             // included.
-            return includeSub && dir.StartsWith(folderRel + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            return includeSub && dir.StartsWith(folderRel + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>タグ管理ダイアログでの並び順（宣言順）。表示順はファイルにも保存される。</summary>
@@ -304,17 +304,17 @@ namespace RallaDor
             if (string.IsNullOrEmpty(_root) || !Directory.Exists(_root)) return 0;
             // Finds keys whose file no longer exists under the root.
             var missing = _tags.Keys.Concat(_used.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
-                .Where(k => !File.Exists(System.IO.Path.Combine(_root, k))).ToList();
+                .Where(k => !File.Exists(Path.Combine(_root, k))).ToList();
             if (missing.Count == 0) return 0;
             var byName = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase); // ファイル名 → 相対パス候補
             try
             {
                 foreach (string f in Directory.EnumerateFiles(_root, "*.png", SearchOption.AllDirectories))
                 {
-                    string name = System.IO.Path.GetFileName(f);
+                    string name = Path.GetFileName(f);
                     if (!byName.TryGetValue(name, out var l)) byName[name] = l = new List<string>();
                     // Builds the same form of key that ToRelative gives.
-                    l.Add(Normalize(f.Substring(System.IO.Path.GetFullPath(_root).TrimEnd(System.IO.Path.DirectorySeparatorChar).Length)));
+                    l.Add(Normalize(f.Substring(Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar).Length)));
                 }
             }
             catch (Exception) { return 0; }
@@ -323,7 +323,7 @@ namespace RallaDor
             {
                 // Skipped when no png has that name or more than one has it, so the choice is
                 // never ambiguous.
-                if (!byName.TryGetValue(System.IO.Path.GetFileName(old), out var cands) || cands.Count != 1) continue;
+                if (!byName.TryGetValue(Path.GetFileName(old), out var cands) || cands.Count != 1) continue;
                 string to = cands[0];
                 if (_tags.TryGetValue(old, out var ts))
                 {
@@ -349,7 +349,7 @@ namespace RallaDor
             // A missing root folder (an unplugged drive, say) removes nothing, as in Relink.
             if (string.IsNullOrEmpty(_root) || !Directory.Exists(_root)) return 0;
             var gone = _tags.Keys.Concat(_used.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
-                .Where(k => !File.Exists(System.IO.Path.Combine(_root, k))).ToList();
+                .Where(k => !File.Exists(Path.Combine(_root, k))).ToList();
             foreach (string k in gone)
             {
                 if (_tags.Remove(k)) _dirty = true;
@@ -363,7 +363,7 @@ namespace RallaDor
         {
             if (string.IsNullOrEmpty(_root) || !Directory.Exists(_root)) return 0;
             return _tags.Keys.Concat(_used.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
-                .Count(k => !File.Exists(System.IO.Path.Combine(_root, k)));
+                .Count(k => !File.Exists(Path.Combine(_root, k)));
         }
 
         public void ResetAll()

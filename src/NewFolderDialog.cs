@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace RallaDor
 {
-    /// <summary>備考：素材フォルダを作るときの小画面。下に作るか同じ階層に作るかと、名前を受け取る。</summary>
+    /// <summary>素材フォルダを作るときの小画面。下に作るか同じ階層に作るかと、名前を受け取る。</summary>
     public class NewFolderDialog : Form
     {
         /// <summary>
@@ -20,10 +20,10 @@ namespace RallaDor
 
         private static readonly Color Accent = Color.FromArgb(200, 168, 74);
 
-        /// <summary>備考：同じ階層に作るなら true。</summary>
+        /// <summary>同じ階層に作るなら true。</summary>
         public bool Sibling { get { return _rdoSibling.Checked; } }
 
-        /// <summary>備考：作るフォルダの相対表記。名前が空なら null。</summary>
+        /// <summary>作るフォルダの相対表記。名前が空なら null。</summary>
         public string ResultRelative
         {
             get
@@ -43,7 +43,7 @@ namespace RallaDor
         {
             // Null is turned into "" here so the rest of the class only needs to handle empty.
             _selRel = selectedRel ?? "";
-            string here = Disp(_selRel);
+            string here = DisplayName(_selRel);
 
             Text = "フォルダの作成";
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -55,7 +55,7 @@ namespace RallaDor
             ForeColor = Color.FromArgb(255, 248, 224);
             Font = new Font("Meiryo UI", 9);
 
-            Label l1 = new Label
+            Label lblPlace = new Label
             {
                 Text = "作る場所", Dock = DockStyle.Top, AutoSize = false, Height = 24,
                 ForeColor = Accent
@@ -74,7 +74,7 @@ namespace RallaDor
             // below.
             if (sibling && haveTarget) _rdoSibling.Checked = true; else _rdoChild.Checked = true;
 
-            Label l2 = new Label
+            Label lblName = new Label
             {
                 Text = "名前", Dock = DockStyle.Top, AutoSize = false, Height = 24,
                 ForeColor = Accent, Padding = new Padding(0, 4, 0, 0)
@@ -121,10 +121,10 @@ namespace RallaDor
             // Dockは後から足したものほど外側に付く。上に並べたいものほど後に足す
             Controls.Add(_lblResult);
             Controls.Add(_txt);
-            Controls.Add(l2);
+            Controls.Add(lblName);
             Controls.Add(_rdoSibling);
             Controls.Add(_rdoChild);
-            Controls.Add(l1);
+            Controls.Add(lblPlace);
             Controls.Add(flow);
 
             _rdoChild.CheckedChanged += delegate { UpdateResult(); };
@@ -148,7 +148,7 @@ namespace RallaDor
         private void UpdateResult()
         {
             string r = ResultRelative;
-            _lblResult.Text = r == null ? "名前を入れてください" : "→ " + Disp(r) + " を作ります";
+            _lblResult.Text = r == null ? "名前を入れてください" : "→ " + DisplayName(r) + " を作ります";
         }
 
         private static string ParentOf(string rel)
@@ -158,7 +158,7 @@ namespace RallaDor
             return Path.GetDirectoryName(rel) ?? "";
         }
 
-        private static string Disp(string rel)
+        private static string DisplayName(string rel)
         {
             return string.IsNullOrEmpty(rel) ? "(基準)" : rel;
         }

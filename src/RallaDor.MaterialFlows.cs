@@ -9,7 +9,7 @@ namespace RallaDor
     public enum MaterialMissingChoice { None, Clean, ResetAll }
     public enum DestructiveChoice { Cancel, Run, BackupAndRun }
 
-    // 素材の取り込み確認（1.14: §3.3.2）
+    // 素材の取り込み確認
     public class MaterialOverwriteConfirmForm : Form
     {
         /// <summary>
@@ -172,7 +172,7 @@ namespace RallaDor
         }
     }
 
-    // 1.14: §3.4.10 素材の行方不明（Explorer等からの移動・改名）検出時の選択
+    // 素材の行方不明（Explorer等からの移動・改名）検出時の選択
     public class MaterialMissingRecoveryDialog : Form
     {
         static readonly Color BackDark = Color.FromArgb(42, 30, 0);
@@ -255,7 +255,7 @@ namespace RallaDor
         }
     }
 
-    // 1.14: §3.6 ショートカット一覧（ヘルプ）
+    // ショートカット一覧（ヘルプ）
     public class ShortcutHelpForm : Form
     {
         /// <summary>
@@ -270,17 +270,17 @@ namespace RallaDor
         }
 
         static Row Cat(string name) { return new Row { Key = null, Desc = name }; }
-        static Row Sc(string key, string desc) { return new Row { Key = key, Desc = desc }; }
+        static Row Shortcut(string key, string desc) { return new Row { Key = key, Desc = desc }; }
 
         static List<Row> BuildRows()
         {
-            // ショートカット設定UIで変更できるキーは現在値を表示する（1.3「現在値と連動」）。
+            // ショートカット設定UIで変更できるキーは現在値を表示する。
             // 未割当は空欄やデフォルト値で偽らず「（未割当）」と明示する。
-            Func<string, string, Row> scassign = delegate (string assigned, string desc)
+            Func<string, string, Row> assignable = delegate (string assigned, string desc)
             {
                 // Both null and "" count as unassigned, so an empty binding is never shown as a
                 // blank key cell.
-                return Sc(string.IsNullOrEmpty(assigned) ? "（未割当）" : assigned, desc);
+                return Shortcut(string.IsNullOrEmpty(assigned) ? "（未割当）" : assigned, desc);
             };
 
             // The list is built fresh each time the form is constructed, so the four assignable
@@ -288,33 +288,33 @@ namespace RallaDor
             return new List<Row>
             {
                 Cat("保存・操作"),
-                Sc("Ctrl+S", "保存（形式・保存先は設定に従う）"),
-                Sc("Enter", "保存して次の画像へ（複数枚あるとき）"),
-                Sc("Ctrl+Z", "元に戻す"),
-                Sc("Esc", "選択解除（テキスト入力中はキャンバスへ戻る）"),
+                Shortcut("Ctrl+S", "保存（形式・保存先は設定に従う）"),
+                Shortcut("Enter", "保存して次の画像へ（複数枚あるとき）"),
+                Shortcut("Ctrl+Z", "元に戻す"),
+                Shortcut("Esc", "選択解除（テキスト入力中はキャンバスへ戻る）"),
                 Cat("追加（＋ボタン。設定 > ショートカット で変更できる）"),
-                scassign(AppSettings.ShortcutAddBubble, "吹き出しを追加（カーソル位置）"),
-                scassign(AppSettings.ShortcutAddStamp, "スタンプを追加（カーソル位置）"),
-                scassign(AppSettings.ShortcutAddMaterial, "選択中の素材を貼る"),
-                scassign(AppSettings.ShortcutAddTag, "タグから貼る"),
+                assignable(AppSettings.ShortcutAddBubble, "吹き出しを追加（カーソル位置）"),
+                assignable(AppSettings.ShortcutAddStamp, "スタンプを追加（カーソル位置）"),
+                assignable(AppSettings.ShortcutAddMaterial, "選択中の素材を貼る"),
+                assignable(AppSettings.ShortcutAddTag, "タグから貼る"),
                 Cat("選択中の要素（吹き出し・スタンプ・素材）"),
-                Sc("Ctrl+C", "コピー"),
-                Sc("Ctrl+V", "貼り付け"),
-                Sc("Ctrl+D", "複製"),
-                Sc("Delete", "削除"),
-                Sc("矢印キー", "1px 動かす"),
-                Sc("Shift+矢印", "10px 動かす"),
-                Sc("F2", "セリフ入力欄にフォーカス（吹き出し選択時）"),
+                Shortcut("Ctrl+C", "コピー"),
+                Shortcut("Ctrl+V", "貼り付け"),
+                Shortcut("Ctrl+D", "複製"),
+                Shortcut("Delete", "削除"),
+                Shortcut("矢印キー", "1px 動かす"),
+                Shortcut("Shift+矢印", "10px 動かす"),
+                Shortcut("F2", "セリフ入力欄にフォーカス（吹き出し選択時）"),
                 Cat("素材タブの一覧"),
-                Sc("Delete", "選んでいる素材を _ゴミ箱 へ移動（確認あり）"),
+                Shortcut("Delete", "選んでいる素材を _ゴミ箱 へ移動（確認あり）"),
                 Cat("ナビゲーション"),
-                Sc("← / →", "前の画像 / 次の画像（何も選択していないとき）"),
+                Shortcut("← / →", "前の画像 / 次の画像（何も選択していないとき）"),
                 Cat("ズーム・パン"),
-                Sc("ホイール", "カーソル位置を中心に拡大・縮小"),
-                Sc("右ドラッグ", "画像を動かす（パン）"),
-                Sc("Ctrl+0", "画面に合わせる（ズーム・位置をリセット）"),
+                Shortcut("ホイール", "カーソル位置を中心に拡大・縮小"),
+                Shortcut("右ドラッグ", "画像を動かす（パン）"),
+                Shortcut("Ctrl+0", "画面に合わせる（ズーム・位置をリセット）"),
                 Cat("その他"),
-                Sc("F1", "このショートカット一覧を表示"),
+                Shortcut("F1", "このショートカット一覧を表示"),
             };
         }
 
@@ -463,10 +463,10 @@ namespace RallaDor
 
             // The form is centred on the owner's bounds, or on the working area when there is no
             // usable owner.
-            Rectangle owner_rect = owner != null && owner.IsHandleCreated ? owner.Bounds : work;
+            Rectangle ownerRect = owner != null && owner.IsHandleCreated ? owner.Bounds : work;
             Point loc = new Point(
-                owner_rect.Left + (owner_rect.Width - size.Width) / 2,
-                owner_rect.Top + (owner_rect.Height - size.Height) / 2);
+                ownerRect.Left + (ownerRect.Width - size.Width) / 2,
+                ownerRect.Top + (ownerRect.Height - size.Height) / 2);
 
             // Manual placement is required, otherwise the Location set below would be ignored when
             // the form is shown.
@@ -582,7 +582,6 @@ namespace RallaDor
 
     }
 
-    // 設計書§3.9 1.15:
     // 破壊系バッチ動作（原本紛失に直結しうる）の都度ダイアログ。「記憶」は設けない。
     public class DestructiveConfirmDialog : Form
     {

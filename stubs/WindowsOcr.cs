@@ -44,11 +44,11 @@ namespace Windows.Storage
             return Task.FromResult(new StorageFile(path));
         }
 
-        public Task<IRandomAccessStream> OpenAsync(FileAccessMode mode) => Task.FromResult<IRandomAccessStream>(new FileStream(_path));
+        public Task<IRandomAccessStream> OpenAsync(FileAccessMode mode) => Task.FromResult<IRandomAccessStream>(new PathStream(_path));
 
-        sealed class FileStream : IRandomAccessStream
+        sealed class PathStream : IRandomAccessStream
         {
-            public FileStream(string path) { Path = path; }
+            public PathStream(string path) { Path = path; }
             public string Path { get; }
             public void Dispose() { }
         }
