@@ -25,9 +25,9 @@ namespace RallaDor
         public static Point WindowLocation { get; set; } = new Point(100, 100);
         public static Size WindowSize { get; set; } = new Size(1280, 800);
         public static bool WindowMaximized { get; set; } = false;
-        public static double SplitterRatioMain { get; set; } = 0.182;  // 左右(約100:452)
-        public static int RightPanelWidth { get; set; } = 590;
-        public static int ThumbnailSize { get; set; } = 100;
+        public static double SplitterRatioMain { get; set; } = DefaultSplitterRatioMain;  // 左右(約100:452)
+        public static int RightPanelWidth { get; set; } = DefaultRightPanelWidth;
+        public static int ThumbnailSize { get; set; } = DefaultThumbnailSize;
         public static bool ShowThumbnailPanel { get; set; } = true;
         public static string LastFolder { get; set; } = "";
         public static List<string> FolderHistory { get; set; } = new List<string>();
@@ -197,7 +197,7 @@ namespace RallaDor
             if (hex.Length != 6) return def;
             try
             {
-                return Color.FromArgb(Convert.ToInt32(hex.Substring(0, 2), CustomColorSlots), Convert.ToInt32(hex.Substring(2, 2), CustomColorSlots), Convert.ToInt32(hex.Substring(4, 2), CustomColorSlots));
+                return Color.FromArgb(Convert.ToInt32(hex.Substring(0, 2), 16), Convert.ToInt32(hex.Substring(2, 2), 16), Convert.ToInt32(hex.Substring(4, 2), 16));
             }
             catch { return def; }
         }
@@ -233,7 +233,7 @@ namespace RallaDor
                 // An empty document leaves every setting at its current value.
                 if (root == null) return;
                 WindowMaximized = (bool?)root.Element("WindowMaximized") ?? false;
-                ThumbnailSize = (int?)root.Element("ThumbnailSize") ?? 100;
+                ThumbnailSize = (int?)root.Element("ThumbnailSize") ?? DefaultThumbnailSize;
                 ShowThumbnailPanel = (bool?)root.Element("ShowThumbnailPanel") ?? true;
                 XElement rEl = root.Element("SplitterRatioMain"); double r;
                 // Parsed with the invariant culture so that a value written as "0.182" reads back
@@ -242,7 +242,7 @@ namespace RallaDor
                 if (rEl != null && double.TryParse((string)rEl, NumberStyles.Any, CultureInfo.InvariantCulture, out r)) SplitterRatioMain = r;
                 RightPanelWidth = (int?)root.Element("RightPanelWidth") ?? DefaultRightPanelWidth;
                 UiFollowDpi = (bool?)root.Element("UiFollowDpi") ?? true;
-                UiScalePercent = (int?)root.Element("UiScalePercent") ?? DefaultThumbnailSize;
+                UiScalePercent = (int?)root.Element("UiScalePercent") ?? 100;
 
                 // Cleared before reading so that calling Load twice does not duplicate placements.
                 // Clearing happens only when a file exists, so placements stored before a
@@ -259,10 +259,10 @@ namespace RallaDor
                         // A Win entry without a Device attribute cannot be matched to a monitor
                         // setup and is skipped.
                         if (string.IsNullOrEmpty(dev)) continue;
-                        string wr = (string)w.Element("SplitterRatioMain"); double wrv = 0;
+                        string ratioText = (string)w.Element("SplitterRatioMain"); double ratio = 0;
                         // A missing or unparsable ratio leaves 0 here, the same as the other
                         // per-screen layout numbers that default to 0 when absent.
-                        if (!string.IsNullOrEmpty(wr)) double.TryParse(wr, NumberStyles.Any, CultureInfo.InvariantCulture, out wrv);
+                        if (!string.IsNullOrEmpty(ratioText)) double.TryParse(ratioText, NumberStyles.Any, CultureInfo.InvariantCulture, out ratio);
                         WindowPlacements.Add(new WindowPlacement
                         {
                             Device = dev,
@@ -270,7 +270,7 @@ namespace RallaDor
                             Size = new Size((int?)w.Element("W") ?? 1280, (int?)w.Element("H") ?? 800),
                             Maximized = (bool?)w.Element("Maximized") ?? false,
                             RightPanelWidth = (int?)w.Element("RightPanelWidth") ?? 0,
-                            SplitterRatioMain = wrv,
+                            SplitterRatioMain = ratio,
                             ThumbnailSize = (int?)w.Element("ThumbnailSize") ?? 0,
                             ShowThumbnailPanel = (bool?)w.Element("ShowThumbnailPanel") ?? true,
                             UiScalePercent = (int?)w.Element("UiScalePercent") ?? 0,

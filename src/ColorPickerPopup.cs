@@ -83,14 +83,14 @@ namespace RallaDor
                 grid.Controls.Add(MakeSwatch(Palette[i], current), i % Columns, i / Columns);
 
             // お絵描きソフト風の記録パレット（カスタム色・最大16＝2行×8）
-            int customCols = 8;
+            int customCols = AppSettings.CustomColorColumns;
             _customRow = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 ColumnCount = customCols,
-                RowCount = (16 + customCols - 1) / customCols,
+                RowCount = (AppSettings.CustomColorSlots + customCols - 1) / customCols,
                 Margin = new Padding(0, 6, 0, 0)
             };
             for (int c = 0; c < _customRow.ColumnCount; c++) _customRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
@@ -156,8 +156,8 @@ namespace RallaDor
                 c.ContextMenuStrip?.Dispose();   // 「削除」メニューを解放
                 c.Dispose();
             }
-            int customCols = 8;
-            for (int i = 0; i < 16; i++)
+            int customCols = AppSettings.CustomColorColumns;
+            for (int i = 0; i < AppSettings.CustomColorSlots; i++)
                 _customRow.Controls.Add(MakeCustomSwatch(i), i % customCols, i / customCols);
             _customRow.ResumeLayout();
         }
@@ -231,7 +231,7 @@ namespace RallaDor
                 // time, so dragging over other windows does not close the popup.
                 var result = sw.DoDragDrop(slot, DragDropEffects.Move);
                 // ポップアップ外にドロップされたら削除
-                bool poiOutside = result == DragDropEffects.None && !ClientRectangle.Contains(PointToClient(Cursor.Position));
+                bool droppedOutside = result == DragDropEffects.None && !ClientRectangle.Contains(PointToClient(Cursor.Position));
                 // ドロップ後にポップアップがフォーカスを取り戻す
                 Activate();
                 // Posted because RemoveCustomAt disposes this swatch, whose MouseMove handler is
@@ -239,7 +239,7 @@ namespace RallaDor
                 this.BeginInvoke(new Action(() =>
                 {
                     _suppressClose = false;
-                    if (poiOutside) RemoveCustomAt(slot);
+                    if (droppedOutside) RemoveCustomAt(slot);
                 }));
             };
             sw.DragOver += (s, e) => { e.Effect = e.Data.GetDataPresent(typeof(int)) ? DragDropEffects.Move : DragDropEffects.None; };

@@ -5,11 +5,11 @@ using System.Windows.Forms;
 
 namespace RallaDor
 {
-    /// <summary>備考：保存済みのデータを別の場所へ写しておく退避。
+    /// <summary>保存済みのデータを別の場所へ写しておく退避。
     /// 置く場所は本体のフォルダの中の backup フォルダの下の、日時の名前のフォルダ。</summary>
     public static class DataBackup
     {
-        /// <summary>備考：退避の置き場となる、本体のフォルダの直下のフォルダ名。</summary>
+        /// <summary>退避の置き場となる、本体のフォルダの直下のフォルダ名。</summary>
         public const string FolderName = "backup";
 
         /// <summary>
@@ -18,17 +18,16 @@ namespace RallaDor
         /// </summary>
         private static IEnumerable<string> SourcePaths()
         {
-            string app = Application.StartupPath;
-            yield return Path.Combine(app, "settings.xml");
-            yield return Path.Combine(app, "templates.xml");
-            yield return Path.Combine(app, "words.xml");
+            yield return AppSettings.SettingsPath;
+            yield return TemplateStore.StorePath;
+            yield return WordStore.StorePath;
 
             string matFolder = AppSettings.MaterialFolder;
             if (!string.IsNullOrEmpty(matFolder))
-                yield return Path.Combine(matFolder, "materials.xml");
+                yield return Path.Combine(matFolder, MaterialTagStore.FileName);
         }
 
-        /// <summary>備考：今のデータを backup フォルダへ退避する。成功したらその置き場を、
+        /// <summary>今のデータを backup フォルダへ退避する。成功したらその置き場を、
         /// 失敗したら理由を返す。</summary>
         public static bool Run(out string destFolder, out string error)
         {

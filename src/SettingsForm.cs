@@ -59,13 +59,11 @@ namespace RallaDor
 
         // フォントタブ
         private TabPage _tabFont;
-        private Label _lblFontRegistered;
         private ListBox _lstFonts;
         private Button _btnFontAdd;
         private Button _btnFontDelete;
         private Button _btnFontUp;
         private Button _btnFontDown;
-        private Label _lblFontAll;
         private ListBox _lstAllFonts;
         private TextBox _txtFontSearch;
         private Label _lblFontSearch;
@@ -889,13 +887,13 @@ namespace RallaDor
                 "コピーなので、元のファイルは消えません。"
             })
             {
-                var near = MakeLabel(txt);
-                near.ForeColor = Color.FromArgb(160, 140, 80);
-                near.Margin = new Padding(3, 2, 3, 2);
-                near.Anchor = AnchorStyles.Left;
+                var note = MakeLabel(txt);
+                note.ForeColor = Color.FromArgb(160, 140, 80);
+                note.Margin = new Padding(3, 2, 3, 2);
+                note.Anchor = AnchorStyles.Left;
                 backupTable.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-                backupTable.Controls.Add(near, 0, backupTable.RowCount);
-                backupTable.SetColumnSpan(near, 2);
+                backupTable.Controls.Add(note, 0, backupTable.RowCount);
+                backupTable.SetColumnSpan(note, 2);
                 backupTable.RowCount++;
             }
             _grpBackup = MakeAutoGroup("上書き時のバックアップ", backupTable);

@@ -101,12 +101,12 @@ namespace RallaDor
         }
 
         /// <summary>ユーザー指定で割り当て可能なキーか。修飾キーのみはNG、Ctrl/Alt必須。</summary>
-        public static bool IsAssignable(Keys g, out string reason)
+        public static bool IsAssignable(Keys keys, out string reason)
         {
             reason = null;
             // The modifier-only check is the same one Format uses, so a value that formats as
             // empty is never assignable.
-            Keys code = g & Keys.KeyCode;
+            Keys code = keys & Keys.KeyCode;
             switch (code)
             {
                 case Keys.None:
@@ -117,7 +117,7 @@ namespace RallaDor
                     return false;
             }
             // Ctrl or Alt を必須に。単独キーはNG。
-            if ((g & Keys.Control) == 0 && (g & Keys.Alt) == 0)
+            if ((keys & Keys.Control) == 0 && (keys & Keys.Alt) == 0)
             {
                 reason = "Ctrl か Alt を含めてください（単独キーは不可）";
                 return false;
@@ -139,9 +139,9 @@ namespace RallaDor
         /// This is an exact match against the list, so the caller must pass the full value,
         /// including its modifier bits.
         /// </summary>
-        public static bool IsReserved(Keys g)
+        public static bool IsReserved(Keys keys)
         {
-            foreach (var r in Reserved) if (r == g) return true;
+            foreach (var r in Reserved) if (r == keys) return true;
             return false;
         }
 
@@ -187,7 +187,7 @@ namespace RallaDor
             // Matches exactly four characters, such as "Num0" or "num9", but not "NumPad0". The
             // longer form falls through to the enum parse below.
             if (t.StartsWith("Num", StringComparison.OrdinalIgnoreCase) && t.Length == 4 && t[3] >= '0' && t[3] <= '9')
-                return (Keys)(Keys.NumPad0 + (t[3] - '0'));
+                return Keys.NumPad0 + (t[3] - '0');
             Keys k;
             // Enum names that carry modifier bits, such as "Control" or "Shift", fail the KeyCode
             // mask test. This keeps them from being taken as a base key.

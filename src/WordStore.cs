@@ -49,13 +49,13 @@ namespace RallaDor
         private static void ReadFrom(XElement? root)
         {
             if (root == null) return;
-            var wemEl = root.Element("wordEndInsert");
-            if (wemEl != null)
-                foreach (var el in wemEl.Elements("item"))
+            var wordEndInsertEl = root.Element("wordEndInsert");
+            if (wordEndInsertEl != null)
+                foreach (var el in wordEndInsertEl.Elements("item"))
                     WordEndInsertItems.Add(ReadEndInsertItem(el));
-            var semEl = root.Element("sentenceEndInsert");
-            if (semEl != null)
-                foreach (var el in semEl.Elements("item"))
+            var sentenceEndInsertEl = root.Element("sentenceEndInsert");
+            if (sentenceEndInsertEl != null)
+                foreach (var el in sentenceEndInsertEl.Elements("item"))
                     SentenceEndInsertItems.Add(ReadEndInsertItem(el));
             var presetsEl = root.Element("endInsertPresets");
             if (presetsEl != null)
@@ -64,12 +64,12 @@ namespace RallaDor
                     string? pName = (string?)pEl.Attribute("name");
                     if (string.IsNullOrWhiteSpace(pName)) continue;
                     var pre = new EndInsertPreset { Name = pName };
-                    var wiEl = pEl.Element("wordItems");
-                    if (wiEl != null)
-                        foreach (var el in wiEl.Elements("item")) pre.WordItems.Add(ReadEndInsertItem(el));
-                    var siEl = pEl.Element("sentenceItems");
-                    if (siEl != null)
-                        foreach (var el in siEl.Elements("item")) pre.SentenceItems.Add(ReadEndInsertItem(el));
+                    var wordItemsEl = pEl.Element("wordItems");
+                    if (wordItemsEl != null)
+                        foreach (var el in wordItemsEl.Elements("item")) pre.WordItems.Add(ReadEndInsertItem(el));
+                    var sentenceItemsEl = pEl.Element("sentenceItems");
+                    if (sentenceItemsEl != null)
+                        foreach (var el in sentenceItemsEl.Elements("item")) pre.SentenceItems.Add(ReadEndInsertItem(el));
                     _endInsertPresets.Add(pre);
                 }
             var catsEl = root.Element("categories");
